@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using MireNex.MovieStructure;
 using System.Windows.Media.Imaging;
-using MireNex.WpfApplicationFrameworkWin;
 using System.Windows.Media;
 using Microsoft.Win32;
 namespace MireNex

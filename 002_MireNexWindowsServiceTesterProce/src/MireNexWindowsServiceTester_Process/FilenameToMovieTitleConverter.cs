@@ -219,7 +219,7 @@ namespace MireNexWindowsServiceTester_Process
             }
 
             // The lookup may set the TV-series flag through the ref argument.
-            movieTitleWithYear = IMDbSearchParser.GetBestTitleWithYear(ServiceUtililty.GetPhraseFromWordList(keywords), ref tvSeriesMovieTitleDetected);
+            movieTitleWithYear = IMDbSearchParser.GetBestTitleWithYear(ServiceUtililty.GetPhraseFromWordList(keywords), out tvSeriesMovieTitleDetected);
 
             if (movieTitleWithYear == null || tvSeriesMovieTitleDetected)
             {

@@ -6,7 +6,7 @@ using System.Threading;
 using MireNex;
 using MireNex.MovieStructure;
 using MireNex.Podnapisi;
-using MireNex.SubtitleParserModel;
+using static MireNex.SubtitleParserModel;
 using System.Windows.Forms;
 using MireNex.SubtitleSource;
 
@@ -195,7 +195,7 @@ namespace MireNexWindowsServiceTester_Process
                             List<MovieNodeEntry> entries = parser.GetList();
 
                             //SubtitleSource bug workaround
-                            if (parser.SearchResult == SubtitleParserModel.SearchResultState.FullTextSimiliar)
+                            if (parser.SearchResult == SubtitleParserModel.SearchResultState.AmbiguousSearch)
                             {
                                 if (parser.PossibleTitles.Count > 0)
                                 {
@@ -205,13 +205,13 @@ namespace MireNexWindowsServiceTester_Process
                                     entries = parser.GetList(parser.PossibleTitles[0].Item2);
 
                                     //if successful use alternitive list
-                                    if (parser.SearchResult == SubtitleParserModel.SearchResultState.Success)
+                                    if (parser.SearchResult == SubtitleParserModel.SearchResultState.Successfull)
                                     {
                                         subtitleList.AddRange(entries);
                                     }
                                 }
                             }
-                            else if (parser.SearchResult == SubtitleParserModel.SearchResultState.Success)
+                            else if (parser.SearchResult == SubtitleParserModel.SearchResultState.Successfull)
                             {
                                 subtitleList.AddRange(entries);
                             }
@@ -229,7 +229,7 @@ namespace MireNexWindowsServiceTester_Process
                             OpenSubtitlesSiteParser parser = new OpenSubtitlesSiteParser(criteria, false);
                             List<MovieNodeEntry> entries = parser.GetList();
 
-                            if (parser.SearchResult == SubtitleParserModel.SearchResultState.FullTextSimiliar)
+                            if (parser.SearchResult == SubtitleParserModel.SearchResultState.AmbiguousSearch)
                             {
                                 if (parser.PossibleTitles.Count > 0)
                                 {
@@ -238,7 +238,7 @@ namespace MireNexWindowsServiceTester_Process
                                     subtitleList.AddRange(parser.GetList(parser.PossibleTitles[0].Item2));
                                 }
                             }
-                            else if (parser.SearchResult == SubtitleParserModel.SearchResultState.Success)
+                            else if (parser.SearchResult == SubtitleParserModel.SearchResultState.Successfull)
                             {
                                 subtitleList.AddRange(entries);
                             }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using MireNex;
+using MireNex.MovieStructure;
 using System.IO;
 
 namespace MireNexWindowsServiceTester_Process

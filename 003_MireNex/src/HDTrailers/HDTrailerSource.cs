@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using MireNex.HTMLUtilities;
+using HTMLUtilities;
 
 namespace MireNex.HDTrailers
 {

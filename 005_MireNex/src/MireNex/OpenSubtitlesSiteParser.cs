@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using MireNex.MovieStructure;
-using IMDbParser;
+using static MireNex.IMDbParser;
 
 namespace MireNex
 {
