@@ -344,7 +344,6 @@ namespace MireNex
             if (searchEngine > -1)
             {
                 string table = "table id=\"search results";
-                List<Pair<string, string>> possibleTitles = new List<Pair<string, string>>();
 
                 dwnStart = htmlText.IndexOf(table) + table.Length;
                 dwnStop = htmlText.IndexOf('"', dwnStart);
