@@ -20,12 +20,16 @@ namespace MireNex.Tests
             Directory.CreateDirectory(Path);
             Environment.CurrentDirectory = Path;
             WeightedSortWordList.PathToDir = Path;
+            // What MireNex.exe.config sets for the program: downloads share the stand-in proxy's connections.
+            System.Net.ServicePointManager.DefaultConnectionLimit = 64;
         }
 
         public void Dispose()
         {
             Environment.CurrentDirectory = previous;
             try { Directory.Delete(Path, true); } catch (IOException) { }
+            // The word list's file name holds a backslash here, so it lies beside the folder.
+            File.Delete(Path + "\\weightedwordlist.wwl");
         }
     }
 }

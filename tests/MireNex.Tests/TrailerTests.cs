@@ -87,24 +87,25 @@ namespace MireNex.Tests
         {
             using (new TempFolder())
             {
-                var form = new TrailerAutoDownloaderForm(DownloadQuality.Q720p);
                 string completed = null;
-                form.DownloadEntryAdded += (source, title) => completed = title;
-                form.Show();
-                for (int i = 0; i < 300 && completed == null; i++)
+                var window = new WindowThread(() =>
                 {
-                    Application.DoEvents();
+                    var form = new TrailerAutoDownloaderForm(DownloadQuality.Q720p);
+                    form.DownloadEntryAdded += (source, title) => completed = title;
+                    return form;
+                });
+                var trailers = (TrailerAutoDownloaderForm)window.Form;
+                for (int i = 0; i < 300 && completed == null; i++)
                     Thread.Sleep(20);
-                }
 
-                Assert.True(form.HasLoaded);
-                Assert.False(form.FailedInit);
+                Assert.True(window.Invoke(() => trailers.HasLoaded));
+                Assert.False(window.Invoke(() => trailers.FailedInit));
                 Assert.NotNull(completed);
-                Assert.InRange(form.CompletedDownloadsCount, 1, 3);
+                Assert.InRange(window.Invoke(() => trailers.CompletedDownloadsCount), 1, 3);
                 var index = MireNex.SerializableObject<TrailerFileIndexCollection>.FromFile("index.tfi");
                 Assert.Equal(new[] { "Alien", "Avatar", "Batman Begins" }, index.IndexCollection.Keys.OrderBy(k => k));
-                form.Hide();
-                form.Dispose();
+                // Closing would ask about the unfinished downloads: the window is hidden, as its Hide button does.
+                window.Invoke(trailers.Hide);
             }
         }
     }

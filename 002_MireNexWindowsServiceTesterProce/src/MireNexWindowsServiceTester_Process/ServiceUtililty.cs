@@ -374,9 +374,10 @@ namespace MireNexWindowsServiceTester_Process
                     break;
                 }
             }
-            // Strips the bad char appended just above. Throws when endWord is empty, for example
-            // if text starts with a separator followed by nothing.
-            endWord = endWord.Remove(endWord.Length - 1, 1); //remove last char of the word
+            // Strips the bad char appended just above. endWord is empty when the text ends with a
+            // separator and holds no bad char, as a file name cut before its extension does.
+            if (endWord.Length > 0)
+                endWord = endWord.Remove(endWord.Length - 1, 1); //remove last char of the word
 
             // The same separators plus space and period are now used to split, so the bad chars
             // vanish from the word list.
