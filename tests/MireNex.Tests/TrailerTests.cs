@@ -95,8 +95,14 @@ namespace MireNex.Tests
                     return form;
                 });
                 var trailers = (TrailerAutoDownloaderForm)window.Form;
-                for (int i = 0; i < 300 && completed == null; i++)
+                // The kick-starter's DispatcherTimer does not tick under Mono: its tick is run here
+                // every 3 s, as the timer would, until a download completes.
+                for (int i = 1; i <= 1500 && completed == null; i++)
+                {
                     Thread.Sleep(20);
+                    if (i % 150 == 0)
+                        window.Invoke(trailers.ForceRandomTrailerDownloadKickStart);
+                }
 
                 Assert.True(window.Invoke(() => trailers.HasLoaded));
                 Assert.False(window.Invoke(() => trailers.FailedInit));
