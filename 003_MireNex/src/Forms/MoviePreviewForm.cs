@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Windows.Forms;
 
@@ -6,11 +7,13 @@ namespace MireNex.Forms
 {
     /// <summary>
     /// Plays a trailer in MediaPlaybackControl. The WPF control is made only inside
-    /// InitializePlayer, never kept in a field, so CheckMovie works where WPF is missing.
+    /// InitializePlayer and kept only as an object, so CheckMovie works where WPF is missing.
     /// </summary>
     public class MoviePreviewForm : Form
     {
         private static readonly string[] movieAtoms = { "ftyp", "moov", "mdat", "free", "wide", "skip", "pnot" };
+
+        private object player;
 
         public MoviePreviewForm(string movieFile, string title, bool autoPlay)
         {
@@ -19,14 +22,32 @@ namespace MireNex.Forms
             InitializePlayer(movieFile, autoPlay);
         }
 
+        /// <summary>
+        /// The trailers played in turn after this one: {trailer file, title} entries, passed on to the player.
+        /// </summary>
+        public List<string[]> PlayList
+        {
+            set { ((MediaPlaybackControl)player).PlayList = value; }
+        }
+
         private void InitializePlayer(string movieFile, bool autoPlay)
         {
             MediaPlaybackControl player = new MediaPlaybackControl();
+            this.player = player;
             System.Windows.Forms.Integration.ElementHost host = new System.Windows.Forms.Integration.ElementHost();
             host.Dock = DockStyle.Fill;
             host.Child = player;
             Controls.Add(host);
+            player.FullscreenChanged += player_FullscreenChanged;
+            player.OptimalSizeClicked += player_OptimalSizeClicked;
+            player.MovieEnded += player_MovieEnded;
 
+            LoadMovie(movieFile, autoPlay);
+        }
+
+        private void LoadMovie(string movieFile, bool autoPlay)
+        {
+            MediaPlaybackControl player = (MediaPlaybackControl)this.player;
             string source = movieFile;
             if (!Uri.IsWellFormedUriString(movieFile, UriKind.Absolute))
             {
@@ -42,6 +63,29 @@ namespace MireNex.Forms
             player.LoadMovie(source);
             if (autoPlay)
                 player.Play();
+        }
+
+        private void player_FullscreenChanged(bool fullscreen)
+        {
+            FormBorderStyle = fullscreen ? FormBorderStyle.None : FormBorderStyle.Sizable;
+            WindowState = fullscreen ? FormWindowState.Maximized : FormWindowState.Normal;
+        }
+
+        private void player_OptimalSizeClicked(System.Drawing.Size dim)
+        {
+            // The player has left full screen, so the window does too before it takes the size.
+            player_FullscreenChanged(false);
+            ClientSize = dim;
+        }
+
+        private void player_MovieEnded(string nextMovieTrailerFilename, string nextMovieTitle)
+        {
+            // Null when the play list has no trailer left.
+            if (nextMovieTrailerFilename == null)
+                return;
+
+            Text = nextMovieTitle;
+            LoadMovie(nextMovieTrailerFilename, true);
         }
 
         /// <summary>

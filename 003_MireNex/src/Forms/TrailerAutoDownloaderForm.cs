@@ -865,6 +865,9 @@ namespace MireNex.Forms
 			else
 				preview = new MoviePreviewForm(movieFile, trailer.Trailer.Title, true);
 
+			// The completed downloads play in turn after this one. The player rewrites the titles of
+			// the entries it is given, so it gets copies: the list's titles are matched on removal.
+			preview.PlayList = completedDownloadsList.ConvertAll(entry => (string[])entry.Clone());
 			(preview).Show();
 		}
 
