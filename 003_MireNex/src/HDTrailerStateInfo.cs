@@ -19,6 +19,10 @@ namespace MireNex
         [NonSerialized()]
         private static string[] blackListed = { "megaupload", "rapidsearch" };
 
+        /// <summary>
+        /// Whether a thread of this process is downloading, so it is not saved with the state.
+        /// </summary>
+        [NonSerialized()]
         private bool isDownloading;
         public bool IsDownloading {
             get { return isDownloading; }

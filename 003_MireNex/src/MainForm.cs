@@ -334,7 +334,7 @@ namespace MireNex
         public void DownloadSubtitle(MovieNodeEntry entry, string fileName)
         {
             FileDownloader downloader = new FileDownloader();
-            downloader.DownloadProgressFired += (bytes, length) => statusLabel.BeginInvoke((MethodInvoker)(() =>
+            downloader.DownloadProgressFired += (bytes, length) => statusLabel.Invoke((MethodInvoker)(() =>
                 statusLabel.Text = "Downloading... " + bytes + (length > 0 ? " of " + length : "") + " bytes"));
             RunInBackground(() =>
             {
@@ -409,6 +409,7 @@ namespace MireNex
             {
                 trailerAutoDownloader = new TrailerAutoDownloaderForm(config.DownloadQuality);
                 trailerAutoDownloader.MaxSimulataneousDownloads = config.MaxSimulataneousDownloads;
+                trailerAutoDownloader.StatusUpdated += status => statusLabel.Text = "Trailer AutoDownloader: " + status;
                 if (config.EnableTrailerDownloadPopupAlert)
                     trailerAutoDownloader.DownloadEntryAdded += trailerAutoDownloader_DownloadEntryAdded;
             }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Reflection;
 using System.Windows.Forms;
 using MireNex.Business;
@@ -47,6 +48,7 @@ namespace MireNex.Tests
 
                 var podnapisi = window.Invoke(() => window.Control<ListView>("resultsList").Items.Cast<ListViewItem>().Select(i => (MovieNodeEntry)i.Tag).First(e => e.Source == "Podnapisi.net"));
                 window.Invoke(() => ((MainForm)window.Form).DownloadSubtitle(podnapisi, "podnapisi.srt"));
+                Assert.Equal("Saved podnapisi.srt", window.Invoke(() => window.Control<Label>("statusLabel").Text));
                 Assert.Contains(podnapisi.Provider, File.ReadAllText("podnapisi.srt"));
                 window.Close();
             }
@@ -73,6 +75,29 @@ namespace MireNex.Tests
                 });
                 Assert.Contains(Rows(window).Skip(before), r => r[1] == "Batman.Begins.2005.DVDRip.XviD-DiAMOND" && r[4] == "SubScene.com");
                 window.Close();
+            }
+        }
+
+        [Fact]
+        public void TrailerAutoDownloaderStatusShowsOnTheStatusLine()
+        {
+            using (new TempFolder())
+            {
+                // The sites are unreachable: requests go to a port where nothing listens.
+                IWebProxy proxy = WebRequest.DefaultWebProxy;
+                WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
+                try
+                {
+                    var window = new WindowThread(() => new MainForm());
+                    window.Invoke(() => window.Form.Controls.OfType<FlowLayoutPanel>().Single().Controls.Cast<Button>()
+                        .Single(b => b.Text == "Trailer AutoDownloader").PerformClick());
+                    Assert.Equal("Trailer AutoDownloader: Initialization Failed. Try again later.", window.Invoke(() => window.Control<Label>("statusLabel").Text));
+                    window.Close();
+                }
+                finally
+                {
+                    WebRequest.DefaultWebProxy = proxy;
+                }
             }
         }
 

@@ -66,6 +66,7 @@ namespace MireNex.Tests
             List<MovieNodeEntry> entries = parser.GetList(parser.PossibleTitles[1].Item2);
             Assert.Equal(SearchResultState.Successfull, parser.SearchResult);
             Assert.Equal(new[] { "Batman.Begins.2005.DVDRip.XviD-DiAMOND", "Batman.Begins.2005.HDDVD.720p-ESiR" }, Releases(entries));
+            Assert.All(entries, e => Assert.Equal(new[] { "Batman Begins", "English" }, new[] { e.Title, e.Language }));
             Assert.Null(parser.GetList(""));
         }
 

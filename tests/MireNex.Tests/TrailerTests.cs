@@ -73,6 +73,16 @@ namespace MireNex.Tests
                 Assert.True(Download(new HDTrailerStateInfo(alien, DownloadQuality.Q720p), 1));
                 Assert.Equal(whole, File.ReadAllBytes("trailers\\trlmov1_Q720p.ssm"));
 
+                // A state saved while its download runs reads back as not downloading.
+                var running = new HDTrailerStateInfo(alien, DownloadQuality.Q1080p);
+                var saved = new ManualResetEventSlim();
+                HDTrailerStateInfo.DownloadProgressChangedEventHandler save = null;
+                save = trailer => { trailer.DownloadProgressChanged -= save; trailer.Serialize(); saved.Set(); };
+                running.DownloadProgressChanged += save;
+                running.ResumeDownload(3);
+                Assert.True(saved.Wait(10000));
+                Assert.False(MireNex.SerializableObject<HDTrailerStateInfo>.FromFile("trailers\\tinfo3.tfi").IsDownloading);
+
                 // Avatar has no 720p link: another quality is taken.
                 var avatar = new HDTrailerItem("Avatar", "", new[] { "http://www.hd-trailers.net/trailers/avatar_480p.mov", null, null });
                 info = new HDTrailerStateInfo(avatar, DownloadQuality.Q720p);

@@ -111,7 +111,7 @@ namespace MireNex
 
                 // When the title does not match this pattern, the whole title is used as the movie
                 // title.
-                Regex r = new Regex(@"(?<movieTitle>\w+) [(]\d{4}[)]\s-\s\dCD\s[A-Z]\w+-(\w{2}-)?subtitles");
+                Regex r = new Regex(@"(?<movieTitle>.+) [(]\d{4}[)]\s-\s\dCD\s[A-Z]\w+-(\w{2}-)?subtitles");
                 Match m = r.Match(title);
 
                 string movieTitle = title;
@@ -119,10 +119,9 @@ namespace MireNex
                 if (m.Success)
                     movieTitle = m.Groups["movieTitle"].Value;
 
-                // The language text lies between " - " and the character before the next '('. If
-                // either marker is missing the substring throws.
-                pos = title.ToLower().IndexOf(" - ") + 3;
-                int end = title.IndexOf('(', pos) - 1;
+                // The language text is cut between "d " after the disc count and the next '-'.
+                pos = title.ToLower().IndexOf("d ", pos) + 2;
+                int end = title.IndexOf('-', pos);
 
                 results.Add(new MovieNodeEntry(movieTitle, link, desc, time, url, date, title.Substring(pos, end - pos), cdCount, "OpenSubtitles.org"));
             }
@@ -195,7 +194,7 @@ namespace MireNex
                         cdCount = -1;
                     }
 
-                    Regex r = new Regex(@"(?<movieTitle>\w+) [(]\d{4}[)]\s-\s\dCD\s[A-Z]\w+-(\w{2}-)?subtitles");
+                    Regex r = new Regex(@"(?<movieTitle>.+) [(]\d{4}[)]\s-\s\dCD\s[A-Z]\w+-(\w{2}-)?subtitles");
                     Match m = r.Match(title);
 
                     string movieTitle = title;
@@ -203,8 +202,7 @@ namespace MireNex
                     if (m.Success)
                         movieTitle = m.Groups["movieTitle"].Value;
 
-                    // The language text here is cut between "d " after the disc count and the next
-                    // '-', which differs from the parameterless overload.
+                    // The language text is cut between "d " after the disc count and the next '-'.
                     pos = title.ToLower().IndexOf("d ", pos) + 2;
                     int end = title.IndexOf('-', pos);
 
