@@ -5,6 +5,7 @@ using System.Net;
 using System.Reflection;
 using System.Windows.Forms;
 using MireNex.Business;
+using MireNex.Forms;
 using MireNex.MovieStructure;
 using Xunit;
 
@@ -92,6 +93,7 @@ namespace MireNex.Tests
                     window.Invoke(() => window.Form.Controls.OfType<FlowLayoutPanel>().Single().Controls.Cast<Button>()
                         .Single(b => b.Text == "Trailer AutoDownloader").PerformClick());
                     Assert.Equal("Trailer AutoDownloader: Initialization Failed. Try again later.", window.Invoke(() => window.Control<Label>("statusLabel").Text));
+                    window.Invoke(() => Application.OpenForms.OfType<TrailerAutoDownloaderForm>().Single().Close());
                     window.Close();
                 }
                 finally

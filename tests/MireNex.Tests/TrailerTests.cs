@@ -74,7 +74,7 @@ namespace MireNex.Tests
                 Assert.Equal(whole, File.ReadAllBytes("trailers\\trlmov1_Q720p.ssm"));
 
                 // A state saved while its download runs reads back as not downloading.
-                var running = new HDTrailerStateInfo(alien, DownloadQuality.Q1080p);
+                var running = new HDTrailerStateInfo(new HDTrailerItem("Alien", "", alienLinks), DownloadQuality.Q1080p);
                 var saved = new ManualResetEventSlim();
                 HDTrailerStateInfo.DownloadProgressChangedEventHandler save = null;
                 save = trailer => { trailer.DownloadProgressChanged -= save; trailer.Serialize(); saved.Set(); };
@@ -82,6 +82,7 @@ namespace MireNex.Tests
                 running.ResumeDownload(3);
                 Assert.True(saved.Wait(10000));
                 Assert.False(MireNex.SerializableObject<HDTrailerStateInfo>.FromFile("trailers\\tinfo3.tfi").IsDownloading);
+                SpinWait.SpinUntil(() => !running.IsDownloading, 10000);
 
                 // Avatar has no 720p link: another quality is taken.
                 var avatar = new HDTrailerItem("Avatar", "", new[] { "http://www.hd-trailers.net/trailers/avatar_480p.mov", null, null });
