@@ -72,7 +72,8 @@ namespace SiteStandIn
                     head.Append("Content-Length: " + response.Body.Length + "\r\n");
                     foreach (string header in response.Headers)
                         head.Append(header + "\r\n");
-                    head.Append("Connection: close\r\n\r\n");
+                    // Mono reads Proxy-Connection on an answer through a proxy: without it a closed connection is used again.
+                    head.Append("Connection: close\r\nProxy-Connection: close\r\n\r\n");
                     WriteAscii(stream, head.ToString());
                     if (request[0] != "HEAD")
                         stream.Write(response.Body, 0, response.Body.Length);

@@ -93,7 +93,7 @@ namespace MireNex.Tests
                     window.Invoke(() => window.Form.Controls.OfType<FlowLayoutPanel>().Single().Controls.Cast<Button>()
                         .Single(b => b.Text == "Trailer AutoDownloader").PerformClick());
                     Assert.Equal("Trailer AutoDownloader: Initialization Failed. Try again later.", window.Invoke(() => window.Control<Label>("statusLabel").Text));
-                    window.Invoke(() => Application.OpenForms.OfType<TrailerAutoDownloaderForm>().Single().Close());
+                    window.Invoke(() => Application.OpenForms.OfType<TrailerAutoDownloaderForm>().Single(f => !f.InvokeRequired).Close());
                     window.Close();
                 }
                 finally
