@@ -114,7 +114,8 @@ namespace MireNex
 
         /// <summary>
         /// Returns null only when a TimeoutException is caught; every other failure, including an
-        /// unreadable image body, goes to the caller. The request gives up after 10 seconds.
+        /// unreadable image body, goes to the caller. The request gives up after 10 seconds. The
+        /// image is read into memory, so the response is closed before it returns.
         /// </summary>
         public static System.Drawing.Image DownloadImage(string picUri)
         {
@@ -128,7 +129,12 @@ namespace MireNex
                 return null;
             }
 
-            return System.Drawing.Image.FromStream(resp.GetResponseStream());
+            using (resp)
+            {
+                MemoryStream image = new MemoryStream();
+                resp.GetResponseStream().CopyTo(image);
+                return System.Drawing.Image.FromStream(image);
+            }
         }
 
         public HDTrailerStateInfo(HDTrailerItem trailer, DownloadQuality downloadQuality)
@@ -151,11 +157,12 @@ namespace MireNex
         public void ForcePosterDownload()
         {
             // Runs in the background. Any failure only sets ImageDownloadFailed and leaves Poster
-            // null.
+            // null. ImageDownloadCompleted is raised either way once the download has ended.
             new System.Threading.Thread(() =>
             {
                 try { poster = DownloadImage(trailer.ImageSrc); }
                 catch { imageDownloadFailed = true; }
+                fireImageDownloadComplete(this);
             }).Start();
         }
 
@@ -216,8 +223,9 @@ namespace MireNex
         private string source;
         /// <summary>
         /// Returns the target path at once and downloads on a new thread. Returns null while a
-        /// download runs or after one has finished. The file name holds the index and the quality's
-        /// enum name, so index 3 gives trailers\trlmov3_&lt;quality name&gt;.ssm.
+        /// download runs, from this call on, or after one has finished. The file name holds the
+        /// index and the quality's enum name, so index 3 gives trailers\trlmov3_&lt;quality
+        /// name&gt;.ssm.
         /// </summary>
         public string ResumeDownload(int trailerIndex)
         {
@@ -245,6 +253,8 @@ namespace MireNex
                 offset = file.Length;
 
             this.ceaseDownload = false;
+            // Set before the thread starts, so a second call made while it connects returns null.
+            isDownloading = true;
 
             new System.Threading.Thread(
                 delegate()
@@ -276,6 +286,7 @@ namespace MireNex
                             if (trailer.DownloadLocations[(int)quality] == null)
                             {
                                 statusError = "No such quality for specified movie found.";
+                                isDownloading = false;
                                 return;
                             }
                         }
@@ -340,24 +351,26 @@ namespace MireNex
 
                                 if (fileSizeCheck != null)
                                 {
-                                    // For "bytes 1000-4999/5000" this reads 4999, the last byte
-                                    // index. A 4000-byte range response reports ContentLength
-                                    // 4000, so 4999 is kept.
-                                    int lastDashIndex = fileSizeCheck.IndexOf("-") + 1; // (bytes x-X/X)
-                                    long biggerChecked = int.Parse(fileSizeCheck.Substring(lastDashIndex, fileSizeCheck.IndexOf("/", lastDashIndex)
-                                                                   - lastDashIndex));
+                                    // For "bytes 1000-4999/5000" this reads 5000, the whole file's
+                                    // size. A 4000-byte range response reports ContentLength
+                                    // 4000, so 5000 is kept.
+                                    int lastDashIndex = fileSizeCheck.IndexOf("/") + 1; // (bytes x-X/X)
+                                    long biggerChecked = int.Parse(fileSizeCheck.Substring(lastDashIndex));
 
                                     if (biggerChecked > contentLength) contentLength = biggerChecked;
                                 }
 
                                 // A local file longer than the remote one cannot be a prefix of
-                                // it, so the offset restarts from zero.
-                                if (offset > contentLength)
+                                // it, and a server that ignores the range of a shorter one sends
+                                // the whole file, so in both cases the offset restarts from zero.
+                                if (offset > contentLength || (offset < contentLength && response.StatusCode != HttpStatusCode.PartialContent))
                                     offset = 0;
                                 #endregion
 
-                                // A successful connection ends the loop.
+                                // A successful connection ends the loop, and its slot becomes the
+                                // quality that a restart downloads.
                                 prev = -1;
+                                quality = (DownloadQuality)current;
                             }
                             catch (System.Net.WebException ex)
                             {
@@ -396,7 +409,9 @@ namespace MireNex
                         if (retry)
                         {
                             // RestartDownload resets progress and runs ResumeDownload again on a
-                            // new thread; this thread ends here.
+                            // new thread; this thread ends here and closes its connection.
+                            response.Close();
+                            isDownloading = false;
                             RestartDownload();
                             return;
                         }
@@ -408,6 +423,7 @@ namespace MireNex
                         {
                             this.progress = 100;
                             this.downloadFinished = true;
+                            isDownloading = false;
 
                             if (response != null)
                                 response.Close();
@@ -427,6 +443,7 @@ namespace MireNex
                         
                         try { if(fs != null) fs.Close(); } catch {};
 
+                        isDownloading = false;
                         return;
                     }
 
@@ -446,8 +463,8 @@ namespace MireNex
                         count = readBufferStream.Read(readBytes, 0, bytesToRead);
 
                         // Append keeps the bytes counted in offset, since the server was asked to
-                        // start after them.
-                        if (file.Exists)
+                        // start after them. From offset zero the file is written anew.
+                        if (offset > 0)
                             fs = file.Open(FileMode.Append, FileAccess.Write);
                         else
                             fs = file.Open(FileMode.Create);

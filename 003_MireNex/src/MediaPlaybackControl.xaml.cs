@@ -228,6 +228,8 @@ namespace MireNex
             upNextState = UpNextState.Hidden;
 
             errorLabel.Visibility = System.Windows.Visibility.Hidden;
+            // Subscribed once, however many movies the control loads.
+            mediaElement1.BufferingStarted -= new RoutedEventHandler(mediaElement1_BufferingStarted);
             mediaElement1.BufferingStarted += new RoutedEventHandler(mediaElement1_BufferingStarted);
             mediaElement1.Source = new Uri(source);
             // MediaElement's Play, Pause and Stop calls work only in Manual mode. Manual also
@@ -266,9 +268,13 @@ namespace MireNex
         }
         private void mediaElement1_BufferingStarted(object sender, RoutedEventArgs e)
         {
-            t2 = new System.Windows.Forms.Timer();
-            t2.Interval = 1000;
-            t2.Tick += new EventHandler(t2_Tick);
+            // One buffering timer serves every buffering start.
+            if (t2 == null)
+            {
+                t2 = new System.Windows.Forms.Timer();
+                t2.Interval = 1000;
+                t2.Tick += new EventHandler(t2_Tick);
+            }
             t2.Start();
         }
         private void t2_Tick(object sender, EventArgs e)
@@ -701,6 +707,7 @@ namespace MireNex
             RegistryKey appKey = Registry.CurrentUser;
             appKey = appKey.OpenSubKey("Software\\MireNex\\MireNex\\" + MainForm.ApplicationProductVersion, false);
             object val = appKey.GetValue("wpfMediaVol");
+            appKey.Close();
             if(val != null)
             {
                 // SetValue stored the float as text, and it is parsed back with the same culture
@@ -721,6 +728,7 @@ namespace MireNex
                 RegistryKey appKey = Registry.CurrentUser;
                 appKey = appKey.OpenSubKey("Software\\MireNex\\MireNex\\" + MainForm.ApplicationProductVersion, true);
                 appKey.SetValue("wpfMediaVol", mediaElement1.Volume);
+                appKey.Close();
             }
         }
         private void mediaElement1_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)

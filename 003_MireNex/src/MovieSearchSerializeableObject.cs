@@ -127,22 +127,26 @@ namespace MireNex
         #region Methods
         public void Serialize(string filename)
         {
-            Stream s = File.Create(filename); ;
-            BinaryFormatter b = new BinaryFormatter();
+            using (Stream s = File.Create(filename))
+            {
+                BinaryFormatter b = new BinaryFormatter();
 
-            b.Serialize(s, this);
-            s.Close();
+                b.Serialize(s, this);
+            }
         }
 
         public static MovieSearchSerializeableObject Deserialize(string filename)
         {
-            Stream s = File.Open(filename, FileMode.Open);
-            BinaryFormatter b = new BinaryFormatter();
+            using (Stream s = File.Open(filename, FileMode.Open))
+            {
+                BinaryFormatter b = new BinaryFormatter();
+                // A saved search may come from anywhere, so its types pass the settings file's check.
+                b.Binder = new Business.AppConfig.SettingsTypeBinder();
 
-            MovieSearchSerializeableObject obj = (MovieSearchSerializeableObject)b.Deserialize(s);
-            s.Close();
+                MovieSearchSerializeableObject obj = (MovieSearchSerializeableObject)b.Deserialize(s);
 
-            return obj;
+                return obj;
+            }
         }
         #endregion
     }

@@ -16,9 +16,9 @@ namespace MireNex
             try
             {
                 // 20000 ms is 20 seconds; any exception, timeout included, makes the server count
-                // as offline.
+                // as offline. The response is closed, so its connection is free again.
                 wreq.Timeout = 20000;
-                wreq.GetResponse();
+                wreq.GetResponse().Close();
             }
             catch
             {

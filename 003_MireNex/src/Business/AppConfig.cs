@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.IO;
+using System.Text.RegularExpressions;
 using MireNex.HDTrailers;
 
 namespace MireNex.Business
@@ -232,41 +233,52 @@ namespace MireNex.Business
         {
             // The relative path resolves against the current working directory, and
             // FileMode.Create replaces any earlier file.
-            Stream stream = File.Open("appsettings.ssv", FileMode.Create);
-            BinaryFormatter binaryFormatter = new BinaryFormatter();
-            binaryFormatter.Serialize(stream, this);
-            stream.Close();
+            using (Stream stream = File.Open("appsettings.ssv", FileMode.Create))
+            {
+                BinaryFormatter binaryFormatter = new BinaryFormatter();
+                binaryFormatter.Serialize(stream, this);
+            }
         }
 
         public static AppConfig DeSerialize()
         {
             // Throws FileNotFoundException when no settings have been saved yet, so callers must
             // handle a missing file.
-            Stream stream = File.Open("appsettings.ssv", FileMode.Open);
-            BinaryFormatter binaryFormatter = new BinaryFormatter();
-            // The binder must be set before Deserialize so that every type name in the file passes
-            // through it.
-            binaryFormatter.Binder = new SettingsTypeBinder();
-            AppConfig e = (AppConfig)binaryFormatter.Deserialize(stream);
-            stream.Close();
+            using (Stream stream = File.Open("appsettings.ssv", FileMode.Open))
+            {
+                BinaryFormatter binaryFormatter = new BinaryFormatter();
+                // The binder must be set before Deserialize so that every type name in the file passes
+                // through it.
+                binaryFormatter.Binder = new SettingsTypeBinder();
+                AppConfig e = (AppConfig)binaryFormatter.Deserialize(stream);
 
-            return e;
+                return e;
+            }
         }
 
-        // Only lets the settings file bring back the program's own types and generic collections.
-        private sealed class SettingsTypeBinder : SerializationBinder
+        // Only lets the settings file, and a saved search, bring back the program's own types and
+        // generic collections of them.
+        internal sealed class SettingsTypeBinder : SerializationBinder
         {
             /// <summary>
             /// Returning null leaves the lookup to the formatter's default binding, and any other
-            /// name stops deserialization. The test is a prefix match on the full type name, so a
-            /// List`1 name passes on its System.Collections.Generic. prefix.
+            /// name stops deserialization. The test is a prefix match on the full type name and on
+            /// each of its type arguments, so List`1[[System.String]] passes and a List`1 of any
+            /// other outside type does not.
             /// </summary>
             public override Type BindToType(string assemblyName, string typeName)
             {
-                if (typeName.StartsWith("MireNex.") || typeName.StartsWith("System.Collections.Generic."))
-                    return null;
+                foreach (Match name in Regex.Matches(typeName, @"(?<=^|\[)[^\[\],]+"))
+                {
+                    if (name.Value.StartsWith("MireNex.") || name.Value.StartsWith("System.Collections.Generic."))
+                        continue;
+                    // Without an assembly name only mscorlib is searched, for string, int and the like.
+                    Type type = Type.GetType(name.Value);
+                    if (type == null || !(type.IsPrimitive || type == typeof(string)))
+                        throw new SerializationException("Type not allowed in settings or search file: " + typeName);
+                }
 
-                throw new SerializationException("Type not allowed in settings file: " + typeName);
+                return null;
             }
         }
     }

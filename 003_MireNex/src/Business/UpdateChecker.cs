@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using HTMLUtilities;
 
@@ -19,12 +20,12 @@ namespace MireNex.Business
             string str = htmlText.Substring(i, j - i);
 
             float newVersion;
-            if (!float.TryParse(str, out newVersion))
+            if (!float.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out newVersion))
             {
                 // If the text up to '/' is not a number, retry with the text up to the next space.
                 j = htmlText.IndexOf(' ', i);
                 str = htmlText.Substring(i, j - i);
-                if (!float.TryParse(str, out newVersion))
+                if (!float.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out newVersion))
                 {
                     return null;
                 }

@@ -728,7 +728,8 @@ namespace MireNex.Forms
 			{
 				e.DrawFocusRectangle();
 				e.Graphics.FillRectangle(Brushes.LightGoldenrodYellow, e.Bounds);
-				e.Graphics.DrawRectangle(new Pen(Brushes.DarkGreen, 2), e.Bounds.Left + 2, e.Bounds.Top + 2, e.Bounds.Width - 5, e.Bounds.Height - 5);
+				using (Pen pen = new Pen(Brushes.DarkGreen, 2))
+					e.Graphics.DrawRectangle(pen, e.Bounds.Left + 2, e.Bounds.Top + 2, e.Bounds.Width - 5, e.Bounds.Height - 5);
 			}
 			else
 				e.Item.BackColor = Color.AliceBlue;
@@ -750,7 +751,7 @@ namespace MireNex.Forms
 				var width = bounds3.Width - 16;
 				Rectangle bounds4 = e.Bounds;
 				var height = bounds4.Height;
-				e.Graphics.DrawRectangle(new Pen(Brushes.Black), left, top, width, 20);
+				e.Graphics.DrawRectangle(Pens.Black, left, top, width, 20);
 
 				// draw progress bar
 				var resource = e.Item.Tag as HDTrailerStateInfo;
@@ -779,7 +780,8 @@ namespace MireNex.Forms
 						if ((e.ItemState & ListViewItemStates.Selected) != 0)
 						{
 							e.Graphics.DrawImage(img, e.Bounds.Left + 3, e.Bounds.Top + 5, e.Bounds.Width - 6, e.Bounds.Height - 11);
-							e.Graphics.DrawRectangle(new Pen(Brushes.Blue, 2), e.Bounds.Left + 3, e.Bounds.Top + 5, e.Bounds.Width - 6, e.Bounds.Height - 11);
+							using (Pen pen = new Pen(Brushes.Blue, 2))
+								e.Graphics.DrawRectangle(pen, e.Bounds.Left + 3, e.Bounds.Top + 5, e.Bounds.Width - 6, e.Bounds.Height - 11);
 						}
 						else
 							e.Graphics.DrawImage(img, e.Bounds.Left + 3, e.Bounds.Top + 5, e.Bounds.Width - 6, e.Bounds.Height - 11);
@@ -883,7 +885,7 @@ namespace MireNex.Forms
 		public bool IsClosing
 		{
 			get { return isClosing; }
-			set { isClosing = true; }
+			set { isClosing = value; }
 		}
 
 		private void TrailerAutoDownloaderForm_FormClosing(object sender, FormClosingEventArgs e)
@@ -904,11 +906,11 @@ namespace MireNex.Forms
 					e.Cancel = true;
 					isClosing = false;
 
-					// Restart kickstarter timer
+					// Restart kickstarter timer, or start it as Shown would
 					if (t1 != null)
 						t1.Start();
-					else
-						toolStripButton1_Click(null, null);
+					else if (loaded)
+						ActivateTrailerDownloadKickStarterTimer();
 
 					return;
 				}

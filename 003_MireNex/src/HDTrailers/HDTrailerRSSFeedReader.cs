@@ -30,6 +30,8 @@ namespace MireNex.HDTrailers
                 reader.ReadToFollowing("title");
                 reader.Read();
                 String title = reader.Value;
+                // An item without a poster image gets none, not the one before it.
+                poster = "";
 
                 if (reader.ReadToFollowing("content:encoded"))
                 {

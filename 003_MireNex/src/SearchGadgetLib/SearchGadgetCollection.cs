@@ -168,26 +168,29 @@ namespace MireNex.SearchGadgetLib
 
         public override int GetHashCode()
         {
-            return id;
+            // Equal gadgets, by the tooltip ignoring case, give equal hash codes.
+            return StringComparer.CurrentCultureIgnoreCase.GetHashCode(commandToolTip);
         }
 
         public override bool Equals(object obj)
         {
-            return this == (SearchGadget)obj;
+            return obj is SearchGadget && this == (SearchGadget)obj;
         }
 
         /// <summary>
         /// Only CommandToolTip is compared, ignoring case under the current culture. Action command
-        /// and hover tooltip do not affect equality.
+        /// and hover tooltip do not affect equality. Null equals only null.
         /// </summary>
         public static bool operator ==(SearchGadget sg1, SearchGadget sg2)
         {
+            if ((object)sg1 == null || (object)sg2 == null)
+                return (object)sg1 == (object)sg2;
             return sg1.CommandToolTip.Equals(sg2.CommandToolTip, StringComparison.CurrentCultureIgnoreCase);
         }
 
         public static bool operator !=(SearchGadget sg1, SearchGadget sg2)
         {
-            return !sg1.CommandToolTip.Equals(sg2.CommandToolTip, StringComparison.CurrentCultureIgnoreCase);
+            return !(sg1 == sg2);
         }
 
         #endregion

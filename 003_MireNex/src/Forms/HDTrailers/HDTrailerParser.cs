@@ -107,6 +107,9 @@ namespace MireNex.Forms.HDTrailers
                 pivot += file_tags[1].Length + 2 + "rowspan=\"2\"".Length;
 
                 int td_end = htmlText.IndexOf(file_tags[3], pivot);
+                // Without its icon cell the entry has no end, and the scan would start over.
+                if (td_end < 0)
+                    break;
 
                 length = htmlText.IndexOf('<', pivot) - pivot;
                 string movie_header = htmlText.Substring(pivot, length);
