@@ -29,9 +29,9 @@ namespace MireNexWindowsServiceTester_Process
         /// <param name="item">The item.</param>
         public void Add(string item)
         {
-            // Date and time come from two separate reads of DateTime.Now, so across midnight they
-            // can disagree.
-            log.Add("[" + DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + "] " + item);
+            // Date and time come from one read of DateTime.Now, so across midnight they agree.
+            DateTime now = DateTime.Now;
+            log.Add("[" + now.ToShortDateString() + " " + now.ToLongTimeString() + "] " + item);
         }
     }
 }

@@ -302,8 +302,8 @@ namespace MireNexWindowsServiceTester_Process
             {
                 int index = movieTitle.LastIndexOf('(');
                 // Assumes "(yyyy)" or "(yyyy/..." after the last '('. A '(' within five chars of
-                // the end throws IndexOutOfRange.
-                char year_num5 = movieTitle[index + 5];
+                // the end holds no year, and the title comes back untouched.
+                char year_num5 = index + 5 < movieTitle.Length ? movieTitle[index + 5] : ' ';
                 if (year_num5.Equals(')'))
                 {
                     year = movieTitle.Substring(index + 1, 4);
@@ -378,6 +378,10 @@ namespace MireNexWindowsServiceTester_Process
             // separator and holds no bad char, as a file name cut before its extension does.
             if (endWord.Length > 0)
                 endWord = endWord.Remove(endWord.Length - 1, 1); //remove last char of the word
+            // A bad char right after a space or period ends no word, so the words before it give
+            // the index.
+            if (endWord.Length == 0 && firstBadCharIndex > -1)
+                firstBadCharIndex = SplitText(text.Substring(0, firstBadCharIndex)).Count;
 
             // The same separators plus space and period are now used to split, so the bad chars
             // vanish from the word list.
@@ -540,15 +544,15 @@ namespace MireNexWindowsServiceTester_Process
 
             if (result > -1)
             {
-                // DetectYear returns an index below Count, so this branch is never entered.
-                if (j == movieTitleKeywords.Count)
+                // A year that ends the title is followed by the new words.
+                if (j == movieTitleKeywords.Count - 1)
                 {
                     return ServiceUtililty.FetchListFromIndex(newKeywords, j + 1);
                 }
             }
 
-            // Only titles without a year reach the extraction below; titles with one end at the
-            // final null.
+            // Only titles without a year reach the extraction below; titles with one before their
+            // end end at the final null.
             if (j < 0)
             {
                 j = DetectYear(newKeywords);
@@ -692,9 +696,13 @@ namespace MireNexWindowsServiceTester_Process
             foreach (string s in fileList)
             {
                 // File.Copy without overwrite throws if the file already exists at the
-                // destination; subfolders are not copied.
+                // destination.
                 File.Copy(s, destDir + "\\" + GetFilename(s));
             }
+
+            //Move subfolders, each into its own folder under the new one
+            foreach (string s in Directory.GetDirectories(srcDir))
+                MoveDirectory(s, destDir, false);
 
             if (removeSrcDir)
             {

@@ -160,9 +160,9 @@ namespace MireNexWindowsServiceTester_Process
                             // says. int.Parse throws if season or episode is not numeric.
                             List<MovieNodeEntry> entries = parser.GetListForTVSeries(int.Parse(converter.Season), int.Parse(converter.Episode));
                             ServiceUtililty.RemoveRedundantSubtitleEntries(entries);
-                            // subtitleList is shared by the worker threads and filled without a
-                            // lock.
-                            subtitleList.AddRange(entries);
+                            // subtitleList is shared by the worker threads, so each one fills it
+                            // under a lock.
+                            lock (subtitleList) subtitleList.AddRange(entries);
 
                             foreach (var m in sourceSearch)
                             {
@@ -181,7 +181,7 @@ namespace MireNexWindowsServiceTester_Process
                             PodnapisiParser parser = new PodnapisiParser(criteria);
                             List<MovieNodeEntry> entries = parser.GetList();
                             ServiceUtililty.RemoveRedundantSubtitleEntries(entries);
-                            subtitleList.AddRange(entries);
+                            lock (subtitleList) subtitleList.AddRange(entries);
                             FireThreadReadyEvent("Podnapisi.net");
                         });
                         t[0].Start();
@@ -207,13 +207,13 @@ namespace MireNexWindowsServiceTester_Process
                                     //if successful use alternitive list
                                     if (parser.SearchResult == SubtitleParserModel.SearchResultState.Successfull)
                                     {
-                                        subtitleList.AddRange(entries);
+                                        lock (subtitleList) subtitleList.AddRange(entries);
                                     }
                                 }
                             }
                             else if (parser.SearchResult == SubtitleParserModel.SearchResultState.Successfull)
                             {
-                                subtitleList.AddRange(entries);
+                                lock (subtitleList) subtitleList.AddRange(entries);
                             }
 
                             FireThreadReadyEvent("SubtitleSource.org");
@@ -235,12 +235,13 @@ namespace MireNexWindowsServiceTester_Process
                                 {
                                     // Unlike SubtitleSource, the retry list here is added without
                                     // checking the second search result.
-                                    subtitleList.AddRange(parser.GetList(parser.PossibleTitles[0].Item2));
+                                    entries = parser.GetList(parser.PossibleTitles[0].Item2);
+                                    lock (subtitleList) subtitleList.AddRange(entries);
                                 }
                             }
                             else if (parser.SearchResult == SubtitleParserModel.SearchResultState.Successfull)
                             {
-                                subtitleList.AddRange(entries);
+                                lock (subtitleList) subtitleList.AddRange(entries);
                             }
 
                             FireThreadReadyEvent("OpenSubtitles.org");

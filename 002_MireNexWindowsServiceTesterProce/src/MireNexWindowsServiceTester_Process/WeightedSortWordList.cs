@@ -71,20 +71,18 @@ namespace MireNexWindowsServiceTester_Process
 
             weightedWordList = new List<Pair<string, int>>();
 
-            FileStream fstream = new FileStream(pathToFile, FileMode.Open);
-            StreamReader reader = new StreamReader(fstream);
-
-            string text;
-            while ((text = reader.ReadLine()) != null)
+            using (FileStream fstream = new FileStream(pathToFile, FileMode.Open))
+            using (StreamReader reader = new StreamReader(fstream))
             {
-                string[] pair = text.Split(';');
-                // Every line must hold a word, a ';' and an integer, or int.Parse throws; a ';'
-                // inside a word would split it wrongly.
-                weightedWordList.Add(new Pair<string, int>(pair[0], int.Parse(pair[1])));
+                string text;
+                while ((text = reader.ReadLine()) != null)
+                {
+                    string[] pair = text.Split(';');
+                    // Every line must hold a word, a ';' and an integer, or int.Parse throws; a ';'
+                    // inside a word would split it wrongly.
+                    weightedWordList.Add(new Pair<string, int>(pair[0], int.Parse(pair[1])));
+                }
             }
-
-            reader.Close();
-            fstream.Close();
 
             // Highest count first, so frequent junk words are matched first.
             weightedWordList.Sort(new WeightedListComparer());
@@ -139,7 +137,8 @@ namespace MireNexWindowsServiceTester_Process
 
         public void FlushList()
         {
-            FileStream fstream = new FileStream(pathToFile, FileMode.OpenOrCreate);
+            // Create truncates the file, so no line of a longer earlier list is left behind.
+            FileStream fstream = new FileStream(pathToFile, FileMode.Create);
             StreamWriter writer = new StreamWriter(fstream);
             foreach (Pair<string, int> itr in weightedWordList)
             {
