@@ -124,6 +124,7 @@ namespace PreviousVersionsFilesRemoverDLL
 				// catch below only logs it.
 				RK = RK.OpenSubKey("Software\\MireNex\\MireNex\\1.0.0.0", true);
 				RK.SetValue("showWN", "yes");
+				RK.Close();
 			
 				log.WriteLine(DateTime.Now+" - What's New dialogue registry value (showWN) set to yes.");
 			}

@@ -83,14 +83,24 @@ namespace MireNex
 
         /// <summary>
         /// The registry value is written only when it is absent, so a path already stored there is
-        /// never replaced.
+        /// never replaced. A user who may not write the machine key still gets the settings file.
         /// </summary>
         public void Serialize()
         {
             // check the registry for the file path used to serialize the folder listing
             // if its not in their create them one!
-            if (Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\MireNex", "folder locations fp", null) == null)
-                Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\MireNex", "folder locations fp", SerializationFilePath);
+            try
+            {
+                if (Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\MireNex", "folder locations fp", null) == null)
+                    Registry.SetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\MireNex", "folder locations fp", SerializationFilePath);
+            }
+            catch (UnauthorizedAccessException)
+            {
+                // Deserialize reads the file below, not the registry.
+            }
+            catch (System.Security.SecurityException)
+            {
+            }
 
             // FileMode.Create truncates an existing file, so the previous settings are fully
             // replaced.
@@ -108,13 +118,14 @@ namespace MireNex
         {
             try
             {
-                Stream stream = File.Open(SerializationFilePath, FileMode.Open);
-                XmlSerializer serializer = new XmlSerializer(typeof(MireNexFolderWatcherSettings));
+                using (Stream stream = File.Open(SerializationFilePath, FileMode.Open))
+                {
+                    XmlSerializer serializer = new XmlSerializer(typeof(MireNexFolderWatcherSettings));
 
-                MireNexFolderWatcherSettings store = (MireNexFolderWatcherSettings)serializer.Deserialize(CreateSafeReader(stream));
-                stream.Close();
+                    MireNexFolderWatcherSettings store = (MireNexFolderWatcherSettings)serializer.Deserialize(CreateSafeReader(stream));
 
-                return store;
+                    return store;
+                }
             }
             catch
             {
@@ -127,13 +138,14 @@ namespace MireNex
         /// </summary>
         public static MireNexFolderWatcherSettings Deserialize(string filePath)
         {
-            Stream stream = File.Open(filePath, FileMode.Open);
-            XmlSerializer serializer = new XmlSerializer(typeof(MireNexFolderWatcherSettings));
+            using (Stream stream = File.Open(filePath, FileMode.Open))
+            {
+                XmlSerializer serializer = new XmlSerializer(typeof(MireNexFolderWatcherSettings));
 
-            MireNexFolderWatcherSettings store = (MireNexFolderWatcherSettings)serializer.Deserialize(CreateSafeReader(stream));
-            stream.Close();
+                MireNexFolderWatcherSettings store = (MireNexFolderWatcherSettings)serializer.Deserialize(CreateSafeReader(stream));
 
-            return store;
+                return store;
+            }
         }
 
         /// <summary>
