@@ -23,8 +23,8 @@ namespace MireNex {
             charMapper.Add("&#x22;", '"');
             charMapper.Add("&#x26;", '&');
             charMapper.Add("&#x27;", '\'');
-            charMapper.Add("&#x8B;", '<');
-            charMapper.Add("&#x9B;", '>');
+            charMapper.Add("&#x3C;", '<');
+            charMapper.Add("&#x3E;", '>');
 
             charMapper.Add("&#xF4;", 'ô');
             charMapper.Add("&#xF3;", 'ó');
@@ -49,8 +49,9 @@ namespace MireNex {
             charMapper.Add("&#xCC;", 'Ì');
             charMapper.Add("&#xCD;", 'Í');
             charMapper.Add("&#xCE;", 'Î');
-            // "&amp;" should be decoded last, or "&amp;lt;" could turn into '<'. Dictionary
-            // enumeration order is not guaranteed, so that can't be relied on here.
+            // "&amp;" must be decoded last, or "&amp;lt;" would turn into '<'. Dictionary
+            // enumeration order is not guaranteed, so ParseForCharCodesAndReplace does the '&'
+            // references in a pass of their own.
             charMapper.Add("&amp;", '&');
             charMapper.Add("&quot;", '"');
             charMapper.Add("&lt;", '<');
@@ -93,8 +94,12 @@ namespace MireNex {
         public string ParseForCharCodesAndReplace(string text) {
             // Unknown references are left in the text as they are.
             foreach (KeyValuePair<string, char> pair in charMapper) {
-                if (text.Contains(pair.Key))
+                if (pair.Value != '&' && text.Contains(pair.Key))
                     text = text.Replace(pair.Key, "" + pair.Value);
+            }
+            foreach (KeyValuePair<string, char> pair in charMapper) {
+                if (pair.Value == '&')
+                    text = text.Replace(pair.Key, "&");
             }
             return text;
         }

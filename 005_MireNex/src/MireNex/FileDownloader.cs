@@ -7,8 +7,8 @@ namespace MireNex {
 	/// A ready made class for downloading a file.
 	/// </summary>
 	public class FileDownloader {
-		// Cancel flag
-		private bool cancelled;
+		// Cancel flag, set from another thread than the download's
+		private volatile bool cancelled;
 		// Error status
 		private string errorStatus;
 
@@ -71,6 +71,13 @@ namespace MireNex {
 							// is always null here because GetResponse threw.
 							if (response == null && numOfAttempts == 2)
 								throw ex;
+							// A request that failed can't be sent again, so the next attempt takes
+							// a new one with the same settings.
+							WebRequest retry = WebRequest.Create(remoteFilename);
+							((HttpWebRequest)retry).UserAgent = ((HttpWebRequest)request).UserAgent;
+							retry.Timeout = request.Timeout;
+							retry.Proxy = request.Proxy;
+							request = retry;
 						}
 						numOfAttempts++;
 					} while (response == null && numOfAttempts < 3);
@@ -111,7 +118,8 @@ namespace MireNex {
                                 if (fileStream != null)
                                     fileStream.Close();
 
-								// Exit gently
+								// Exit gently; the cancel is used up, so a later download runs
+								cancelled = false;
 								return 0;
 							}
 							// Read data (up to 1k) from the stream
@@ -170,8 +178,8 @@ namespace MireNex {
 		/// Cancels this instance.
 		/// </summary>
 		public void Cancel() {
-			// Checked only between 1 KB reads, so a blocked Read delays the cancel. The flag is
-			// never reset, so every later DownloadFile on this instance returns 0 at once.
+			// Checked only between 1 KB reads, so a blocked Read delays the cancel. The download it
+			// stops resets the flag.
 			cancelled = true;
 		}
 
@@ -181,11 +189,12 @@ namespace MireNex {
 		/// <param name="uri">url</param>
 		/// <returns>remote file name</returns>
 		public static string GetRemoteFilename(string uri) {
-			// This first response is kept open until the end of the method while a second request
-			// is made for the fallback name.
+			// This first response is closed once its header is read, before a second request is
+			// made for the fallback name.
 			WebRequest request = WebRequest.Create(uri);
 			WebResponse response = request.GetResponse();
 			string filename = response.Headers["Content-Disposition"];
+			response.Close();
 			if (filename == null) {
                 WebRequest req = WebRequest.Create(uri);
                 WebResponse res = req.GetResponse();
@@ -195,13 +204,15 @@ namespace MireNex {
                 res.Close();
             }
 			// Content-Disposition such as attachment; filename="a.srt" gives index 22, and the
-			// text between the quotes becomes "a.srt". An unquoted header is returned whole.
+			// text between the quotes becomes "a.srt". Unquoted, filename=a.srt gives the text up
+			// to the next ';'.
 			int index = filename.IndexOf('"') + 1;
 			if (index > 0) {
 				int lastindex = filename.IndexOf('"', index);
 				filename = filename.Substring(index, lastindex - index);
+			} else if ((index = filename.IndexOf("filename=")) > -1) {
+				filename = filename.Substring(index + 9).Split(';')[0];
 			}
-			response.Close();
 			return filename;
 		}
 	} // end of class line

@@ -43,22 +43,22 @@ namespace MireNex
             // direct page the page title itself is returned.
             if (titleString.ToLower().Contains("imdb search") || titleString.ToLower().Contains("imdb title search"))
             {
-                // Adding 14 first means a missing marker gives 13, not -1, so the check below
-                // never fires and the search goes on from near the top of the page.
+                // Adding 14 first means a missing marker gives 13, so the check below tests
+                // against 14.
                 p1 = fullTextToLower.IndexOf("popular titles") + 14;
 
                 // If no result return null.
-                if (p1 < 0)
+                if (p1 < 14)
                 {
                     return null;
                 }
 
-                // The "br>1." marker points at the first numbered entry; the same +5 offset stops
-                // the check below from catching a miss.
+                // The "br>1." marker points at the first numbered entry; with the same +5 offset a
+                // miss gives 4.
                 p1 = fullTextToLower.IndexOf("br>1.", p1) + 5;
 
                 // If no result return null.
-                if (p1 < 0)
+                if (p1 < 5)
                 {
                     return null;
                 }
@@ -203,7 +203,7 @@ namespace MireNex
                 titleFinder += 14;
                 // Every entry marker search is limited to the range up to the first "</table>"
                 // after the heading, so entries from later sections are not collected.
-                int tableEnd = fullText.IndexOf("</table>", titleFinder);
+                int tableEnd = fullTextToLower.IndexOf("</table>", titleFinder);
                 int tableSize = tableEnd - titleFinder;
                 int result = 1;
                 List<KeyValuePair<string, bool>> candidateTitles = new List<KeyValuePair<string, bool>>();
@@ -218,6 +218,8 @@ namespace MireNex
                     // that follow the closing bracket of the year.
                     candidateTitles.Add(new KeyValuePair<string, bool>(fullText.Substring(titleFinder, titleFinder2 - titleFinder).Replace("</a>", ""), 
                                         (fullTextToLower.IndexOf("(tv series)", titleFinder2, 25) > -1)));
+                    // The next marker is looked for in what is left of the table.
+                    tableSize = tableEnd - titleFinder;
                 }
 
                 //Select the best candidate (the most recent one for now)
@@ -331,11 +333,11 @@ namespace MireNex
 
             else
             {
-                // This branch takes the first href after the title tag and returns it in lower
-                // case.
-                p1 = fullTextToLower.IndexOf("href=\"", p1) + 6;
+                // This branch takes the first href after the canonical link mark, the title
+                // page's own address, as it stands.
+                p1 = fullTextToLower.IndexOf("href=\"", fullTextToLower.IndexOf("=\"canonical\"") + 12) + 6;
                 int p3 = fullTextToLower.IndexOf('"', p1);
-                string comsReplacement = fullTextToLower.Substring(p1, p3 - p1);
+                string comsReplacement = fullText.Substring(p1, p3 - p1);
                 return comsReplacement;
             }
         }
@@ -530,6 +532,8 @@ namespace MireNex
                 p1 = htmlTextLower.IndexOf('(', p1);
 
                 yearList.Add(Int32.Parse(htmlTextLower.Substring(p1 + 1, 4)));
+                // The entry's own text, from its year on, is searched for "original title" below.
+                int entryRest = p1;
 
                 // The next entry marker bounds the search for "original title" below; the last
                 // entry is bounded by the end of the table.
@@ -548,7 +552,7 @@ namespace MireNex
                 int positionOfOriginalTitle;
 
                 // Entries marked "original title" have the "aka " text removed from their title.
-                if ((positionOfOriginalTitle = htmlTextLower.IndexOf("original title", p1, posThatResultFrom2 - p1)) > -1)
+                if ((positionOfOriginalTitle = htmlTextLower.IndexOf("original title", entryRest, posThatResultFrom2 - entryRest)) > -1)
                 {
                     movieTitle = movieTitle.Replace("aka ", "");
                 }

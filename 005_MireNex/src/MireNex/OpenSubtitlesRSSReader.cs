@@ -88,7 +88,7 @@ namespace MireNex
 
                 int lastpos = pointer + 5;
                 int start2 = htmlTextToLower.IndexOf("\"", lastpos);
-                url = htmlTextToLower.Substring(lastpos, start2 - lastpos);
+                url = htmlText.Substring(lastpos, start2 - lastpos);
 
                 date = ExtractProperty("pubdate", itemEntry, itemExit);
 
@@ -177,7 +177,7 @@ namespace MireNex
 
                     int lastpos = pointer + 5;
                     int start2 = htmlTextToLower.IndexOf("\"", lastpos);
-                    url = htmlTextToLower.Substring(lastpos, start2 - lastpos);
+                    url = htmlText.Substring(lastpos, start2 - lastpos);
 
                     date = ExtractProperty("pubdate", itemEntry, itemExit);
 

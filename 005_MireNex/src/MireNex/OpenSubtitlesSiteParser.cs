@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Text;
 using MireNex.MovieStructure;
 using static MireNex.IMDbParser;
@@ -116,6 +117,13 @@ namespace MireNex
 
             subRating = new List<string>();
             subVotes = new List<string>();
+            cm = new CharacterMapping();
+        }
+
+        [OnDeserialized]
+        private void RebuildCharacterMapping(StreamingContext context)
+        {
+            // The character mapping is not saved with a search, so it is made again.
             cm = new CharacterMapping();
         }
 
@@ -325,7 +333,7 @@ namespace MireNex
             string title;
 
             // Adding 7 skips "<title>". If there is no title tag, the bounds go wrong and the
-            // catch below returns null without setting searchResult.
+            // catch below returns null with searchResult Failed.
             int endTitle, startTitle = htmlText.IndexOf("<title>", StringComparison.CurrentCultureIgnoreCase) + 7;
             endTitle = htmlText.IndexOf("</title>", startTitle, StringComparison.CurrentCultureIgnoreCase);
 
@@ -338,6 +346,7 @@ namespace MireNex
             }
             catch
             {
+                searchResult = SearchResultState.Failed;
                 return null;
             }
 
@@ -417,7 +426,7 @@ namespace MireNex
                     dwnStart = htmlText.IndexOf("Download (zip)");
                     dwnStart = htmlTextToLower.LastIndexOf("href=\"", dwnStart) + 6;
                     dwnStop = htmlTextToLower.IndexOf('"', dwnStart);
-                    string movieReleaseDlUrl = htmlTextToLower.Substring(dwnStart, dwnStop - dwnStart);
+                    string movieReleaseDlUrl = htmlText.Substring(dwnStart, dwnStop - dwnStart);
 
                     dwnStart = htmlTextToLower.IndexOf("title=\"subtitle filename", dwnStart) + 28;
                     dwnStop = htmlTextToLower.IndexOf('(', dwnStart);

@@ -259,9 +259,8 @@ namespace MireNex {
                 // 20 seconds, in milliseconds.
                 wreq.Timeout = 20000;
 
-                // The response is never closed, so each check can hold a connection until it is
-                // collected.
-                wreq.GetResponse();
+                // The response is closed, so no check holds a connection.
+                wreq.GetResponse().Close();
                 return true;
             } catch {
                 return false;
@@ -275,13 +274,13 @@ namespace MireNex {
         /// <param name="url">url to ping</param>
         /// <param name="wreq">request variable, replaced by the new request</param>
         /// <returns>true or false, depending on whether the server is online</returns>
-        public static bool IsServerOnline(string url, WebRequest wreq) {
-            // wreq is passed by value; the new request is never seen by the caller.
+        public static bool IsServerOnline(string url, ref WebRequest wreq) {
+            // wreq is passed by reference, so the caller gets the new request.
             try {
                 wreq = WebRequest.Create(url);
                 wreq.Timeout = 20000;
 
-                wreq.GetResponse();
+                wreq.GetResponse().Close();
                 return true;
             } catch {
                 return false;

@@ -204,6 +204,9 @@ namespace MireNexManager.SubScene
                 string htmlText = HTMLTextDownloader.GetHTMLText(directDownloadURL);
                 string keyString = "<h1>Alternativ";
                 int p1 = htmlText.IndexOf(keyString) + keyString.Length;
+                // A page without the heading, an error page for one, has no link.
+                if (p1 < keyString.Length)
+                    return null;
                 // The 6 skips "href=\"", so p1 points at the link path that follows the
                 // "Alternativ" heading.
                 p1 = htmlText.IndexOf("href", p1) + 6;
