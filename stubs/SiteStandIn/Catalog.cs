@@ -30,6 +30,10 @@ namespace SiteStandIn
         /// </summary>
         public string[] TrailerHosts;
         public int TrailerSize;
+        /// <summary>
+        /// False where the trailer feed's item shows no poster (poster="no").
+        /// </summary>
+        public bool FeedPoster;
 
         /// <summary>
         /// The title's words in lower case joined by '-': "batman-begins".
@@ -74,6 +78,7 @@ namespace SiteStandIn
                 {
                     movie.TrailerHosts = Qualities.Select(q => (string)trailer.Attribute("q" + q.TrimEnd('p'))).ToArray();
                     movie.TrailerSize = (int)trailer.Attribute("size");
+                    movie.FeedPoster = (string)trailer.Attribute("poster") != "no";
                 }
                 catalog.Movies.Add(movie);
             }

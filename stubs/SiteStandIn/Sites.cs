@@ -67,7 +67,7 @@ namespace SiteStandIn
                     else if (path.StartsWith("/ppodnapisi/download/i/")) response = PodnapisiDownloadPage(catalog.SubtitleById(parts[3]));
                     break;
                 case "podnapisi.net":
-                    if (path.StartsWith("/ppodnapisi/file/")) response = SubtitleFile(catalog.SubtitleById(Path.GetFileNameWithoutExtension(path)));
+                    if (path.StartsWith("/ppodnapisi/file/")) response = SubtitleFile(catalog.SubtitleById(Path.GetFileNameWithoutExtension(path)), "");
                     break;
                 case "subscene.com":
                 case "www.subscene.com":
@@ -139,6 +139,7 @@ namespace SiteStandIn
                 return null;
             string genres = string.Join(" | ", m.Genre.Split('|').Select(g => "<a href=\"/Sections/Genres/" + g + "/\">" + g + "</a>").ToArray());
             return Response.Html("<html><head><title>" + HttpUtility.HtmlEncode(m.Title) + " (" + m.Year + ")</title>\n" +
+                "<link rel=\"stylesheet\" type=\"text/css\" href=\"http://i.media-imdb.com/css/title.css\" />\n" +
                 "<link rel=\"canonical\" href=\"http://www.imdb.com/title/" + m.Id + "/\" /></head><body>\n" +
                 "<h1>" + HttpUtility.HtmlEncode(m.Title) + " <span>(" + m.Year + ")</span></h1>\n" +
                 "<div class=\"info\"><h5>Genre:</h5>" + genres + "</div>\n" +
@@ -179,16 +180,16 @@ namespace SiteStandIn
         #region Subtitle sites
 
         /// <summary>
-        /// A subtitle file, an .srt made from the catalog entry.
+        /// A subtitle file, an .srt made from the catalog entry. Podnapisi sends its file name unquoted.
         /// </summary>
-        static Response SubtitleFile(Subtitle s)
+        static Response SubtitleFile(Subtitle s, string quote = "\"")
         {
             if (s == null)
                 return null;
             Response response = Response.Html("1\r\n00:00:01,000 --> 00:00:04,000\r\n" + s.Movie.Title + " (" + s.Movie.Year + ")\r\n\r\n" +
                                               "2\r\n00:00:05,000 --> 00:00:08,000\r\n" + s.Language + " subtitles for " + s.Release + "\r\n");
             response.ContentType = "application/octet-stream";
-            response.Headers.Add("Content-Disposition: attachment; filename=\"" + s.Release + ".srt\"");
+            response.Headers.Add("Content-Disposition: attachment; filename=" + quote + s.Release + ".srt" + quote);
             return response;
         }
 
@@ -382,8 +383,8 @@ namespace SiteStandIn
                 StringBuilder xml = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<rss version=\"2.0\" xmlns:content=\"http://purl.org/rss/1.0/modules/content/\">\n" +
                                                       "<channel><title>HD-Trailers.net</title>\n");
                 foreach (Movie m in WithTrailers())
-                    xml.Append("<item><title>" + m.Title + "</title><content:encoded><![CDATA[<p><img src=\"http://www.hd-trailers.net/posters/" + m.Slug +
-                               ".png\" alt=\"" + m.Title + " Poster\" /></p><p><strong>Download</strong>: " + DownloadLinks(m, ", ") + "</p>]]></content:encoded></item>\n");
+                    xml.Append("<item><title>" + m.Title + "</title><content:encoded><![CDATA[" + (m.FeedPoster ? "<p><img src=\"http://www.hd-trailers.net/posters/" + m.Slug +
+                               ".png\" alt=\"" + m.Title + " Poster\" /></p>" : "") + "<p><strong>Download</strong>: " + DownloadLinks(m, ", ") + "</p>]]></content:encoded></item>\n");
                 Response response = Response.Html(xml.Append("</channel></rss>").ToString());
                 response.ContentType = "application/rss+xml";
                 return response;

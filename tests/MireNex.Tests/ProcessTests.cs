@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using MireNexWindowsServiceTester_Process;
 using Xunit;
 
@@ -92,6 +93,7 @@ namespace MireNex.Tests
             using (new TempFolder())
             {
                 var list = new WeightedSortWordList();
+                var older = new WeightedSortWordList();
                 Assert.Contains("dvdrip", list.WordList);
                 list.UpdateList(new List<string> { "newjunk", "newjunk", "xvid" });
                 list.UpdateListNew(new List<string> { "otherjunk", "xvid" });
@@ -102,6 +104,10 @@ namespace MireNex.Tests
                 Assert.Equal("newjunk", read.WordList[0]);
                 Assert.Contains("otherjunk", read.WordList.GetRange(0, 3));
                 Assert.Contains("xvid", read.WordList.GetRange(0, 3));
+
+                // A shorter list written after a longer one leaves none of its lines behind.
+                older.FlushList();
+                Assert.Equal(older.WordList.OrderBy(w => w), new WeightedSortWordList().WordList.OrderBy(w => w));
             }
         }
     }

@@ -19,6 +19,9 @@ namespace MireNex.Tests
             Assert.Equal(new[] { "Alien", "1979", "DVDRip", "XviD", "aXXo" }, ServiceUtililty.SplitText("Alien.1979.DVDRip.XviD-aXXo", out bad));
             // The word before the first '-' is XviD, index 3, so the mark is 4.
             Assert.Equal(4, bad);
+            // A mark after a space: the word before it is 1979, index 1.
+            ServiceUtililty.SplitText("Alien 1979 - aXXo", out bad);
+            Assert.Equal(2, bad);
             Assert.Null(ServiceUtililty.SplitText("", out bad));
             Assert.Equal(new[] { "The", "Movie", "x264" }, ServiceUtililty.SplitText("The Movie [x264]"));
         }
@@ -40,6 +43,8 @@ namespace MireNex.Tests
             Assert.Equal("1995/I", year);
             Assert.Equal("Heat", ServiceUtililty.RemoveIMDbYearFromMovieTitle("Heat", out year));
             Assert.Null(year);
+            Assert.Equal("Alien (V)", ServiceUtililty.RemoveIMDbYearFromMovieTitle("Alien (V)", out year));
+            Assert.Null(year);
         }
 
         [Fact]
@@ -57,6 +62,7 @@ namespace MireNex.Tests
         {
             var title = new List<string> { "alien" };
             Assert.Equal(new[] { "dvdrip", "fxg" }, ServiceUtililty.ExtractNewRubbishList(title, new List<string> { "Alien", "1979", "dvdrip", "fxg" }));
+            Assert.Equal(new[] { "dvdrip", "fxg" }, ServiceUtililty.ExtractNewRubbishList(new List<string> { "alien", "1979" }, new List<string> { "Alien", "1979", "dvdrip", "fxg" }));
             Assert.Equal(new[] { "dvdrip" }, ServiceUtililty.ExtractNewRubbishList(title, new List<string> { "alien", "dvdrip" }));
             Assert.Null(ServiceUtililty.ExtractNewRubbishList(title, new List<string> { "aliens", "1986" }));
             Assert.Null(ServiceUtililty.ExtractNewRubbishList(new List<string> { "the", "thing" }, new List<string> { "the" }));

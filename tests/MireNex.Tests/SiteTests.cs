@@ -80,6 +80,17 @@ namespace MireNex.Tests
             Assert.EndsWith("/MireNex_1.2_setup.msi/download", UpdateChecker.CheckForUpdate(1.0f));
             Assert.Null(UpdateChecker.CheckForUpdate(1.2f));
             Assert.Null(UpdateChecker.CheckForUpdate(2.0f));
+            // The page's "1.2" is read the same under a culture with a decimal comma.
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            try
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                Assert.Null(UpdateChecker.CheckForUpdate(1.5f));
+            }
+            finally
+            {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -91,6 +102,22 @@ namespace MireNex.Tests
             Assert.True(RottenRatingSiteParser.IsServerOnline());
             Assert.False(new ServerStatusChecker("http://no.such.host.example/").IsServerOnline());
             Assert.False(SubtitleParserModel.IsServerOnline());
+
+            // Each check gives its connection back: with one connection for the host, all of them answer.
+            var point = System.Net.ServicePointManager.FindServicePoint(new System.Uri("http://www.imdb.com/"), System.Net.WebRequest.DefaultWebProxy);
+            int limit = point.ConnectionLimit;
+            point.ConnectionLimit = 1;
+            try
+            {
+                Assert.True(new ServerStatusChecker("http://www.imdb.com/").IsServerOnline());
+                Assert.True(new ServerStatusChecker("http://www.imdb.com/").IsServerOnline());
+                Assert.True(SubtitleParserModel.IsServerOnline("http://www.imdb.com/"));
+                Assert.True(SubtitleParserModel.IsServerOnline("http://www.imdb.com/"));
+            }
+            finally
+            {
+                point.ConnectionLimit = limit;
+            }
         }
     }
 }

@@ -40,6 +40,10 @@ namespace MireNex.Tests
                 using (Stream s = File.Create("appsettings.ssv"))
                     new BinaryFormatter().Serialize(s, new System.Text.StringBuilder("not settings"));
                 Assert.Throws<SerializationException>(() => AppConfig.DeSerialize());
+                // A generic collection type passes only with allowed type arguments.
+                using (Stream s = File.Create("appsettings.ssv"))
+                    new BinaryFormatter().Serialize(s, EqualityComparer<System.Text.StringBuilder>.Default);
+                Assert.Throws<SerializationException>(() => AppConfig.DeSerialize());
             }
         }
 
@@ -56,6 +60,8 @@ namespace MireNex.Tests
 
                 var read = SearchGadgetCollection.FromFile(SearchGadgetCollection.SETTINGS_FILE_PATH);
                 Assert.Equal(new[] { "Site B" }, read.SearchGadgets.Select(g => g.CommandToolTip));
+                Assert.False(read.SearchGadgets[0].Equals(null));
+                Assert.False(read.SearchGadgets[0] == null);
             }
         }
 
@@ -106,8 +112,9 @@ namespace MireNex.Tests
                 var entries = new List<MovieNodeEntry> { new MovieNodeEntry("Alien", "http://l", "d", "Alien.1979.DVDRip", "http://dl", "n/a", "English", 1, "SubScene.com") };
                 var details = new IMDbParser.IMDbDetails("Alien", "1979", "Horror", "8.5", "500,000");
                 var trailers = new List<HDTrailerParser.TrailerMovieSource> { new HDTrailerParser.TrailerMovieSource("Trailer", new List<Pair<string, string>> { new Pair<string, string>("http://t/480.mov", "480p") }) };
+                var parser = new OpenSubtitlesSiteParser("Batman", "English", null, false);
                 new MovieSearchSerializeableObject("alien", "English", new List<string> { "axxo" }, "Alien", "1979", "Horror", "8.5", "500,000", "97%",
-                    "http://www.imdb.com/title/tt0078748/", "", false, 0, null, entries, new IMDbParser("http://www.imdb.com/title/tt0078748/"), details, trailers).Serialize("search.mss");
+                    "http://www.imdb.com/title/tt0078748/", "", false, 0, parser, entries, new IMDbParser("http://www.imdb.com/title/tt0078748/"), details, trailers).Serialize("search.mss");
 
                 var read = MovieSearchSerializeableObject.Deserialize("search.mss");
                 Assert.Equal("alien", read.SearchTitle);
@@ -115,6 +122,13 @@ namespace MireNex.Tests
                 Assert.Equal("Alien.1979.DVDRip", read.Entries[0].Provider);
                 Assert.Equal("1979", read.IMDbDetails.Year);
                 Assert.Equal("480p", read.HDTrailerList[0].Sources[0].Item2);
+                // The parser read back searches again, here to its possible titles.
+                Assert.Null(read.MovieInstance.GetList());
+                Assert.Equal(2, read.MovieInstance.PossibleTitles.Count);
+
+                using (Stream s = File.Create("other.mss"))
+                    new BinaryFormatter().Serialize(s, new System.Text.StringBuilder("not a search"));
+                Assert.Throws<SerializationException>(() => MovieSearchSerializeableObject.Deserialize("other.mss"));
             }
         }
 

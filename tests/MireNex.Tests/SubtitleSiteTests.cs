@@ -78,6 +78,8 @@ namespace MireNex.Tests
             Assert.Equal("Alien.Directors.Cut.DVDRip-FXG", entry.Provider);
             Assert.Equal(310, entry.CDs);
             Assert.Equal("http://podnapisi.net/ppodnapisi/file/1004.zip", PodnapisiParser.GetDownloadLink(entry.DownloadLink));
+            // Its file name comes unquoted.
+            Assert.Equal("Alien.Directors.Cut.DVDRip-FXG.srt", FileDownloader.GetRemoteFilename("http://podnapisi.net/ppodnapisi/file/1004.zip"));
 
             parser = new PodnapisiParser("Alien", "Italian", null);
             Assert.Empty(parser.GetList());
@@ -95,6 +97,7 @@ namespace MireNex.Tests
             Assert.Equal("Alien.1979.DVDRip.XviD-aXXo", entry.Provider);
             Assert.Equal("English", entry.Language);
             Assert.Equal("http://subscene.com/subtitle/download/1005.zip", SubSceneParser.GetDownloadLink(entry.DownloadLink));
+            Assert.Null(SubSceneParser.GetDownloadLink("http://subscene.com/"));
 
             parser = new SubSceneParser("Batman", "English", null);
             Assert.Null(parser.GetList());

@@ -33,6 +33,8 @@ namespace MireNex.Tests
                 Assert.Equal("http://www.hd-trailers.net/posters/alien.png", source.TrailerList[0].ImageSrc);
                 Assert.Null(source.TrailerList[1].DownloadLocation720p);
             }
+            // The feed's Avatar item has no poster, and takes none from the item before it.
+            Assert.Equal("", feed.TrailerList[1].ImageSrc);
         }
 
         [Fact]
@@ -73,6 +75,24 @@ namespace MireNex.Tests
                 Assert.True(Download(new HDTrailerStateInfo(alien, DownloadQuality.Q720p), 1));
                 Assert.Equal(whole, File.ReadAllBytes("trailers\\trlmov1_Q720p.ssm"));
 
+                // A file longer than the trailer is written anew, and a second start while the
+                // first connects is refused.
+                File.WriteAllBytes("trailers\\trlmov4_Q720p.ssm", new byte[200000]);
+                info = new HDTrailerStateInfo(alien, DownloadQuality.Q720p);
+                bool? longerOk = null;
+                info.DownloadCompleted += (source, trailer, ok) => longerOk = ok;
+                Assert.NotNull(info.ResumeDownload(4));
+                Assert.Null(info.ResumeDownload(4));
+                Assert.True(SpinWait.SpinUntil(() => longerOk != null, 10000));
+                Assert.Equal(whole, File.ReadAllBytes("trailers\\trlmov4_Q720p.ssm"));
+
+                // The poster's end is told to listeners.
+                var posterReady = new ManualResetEventSlim();
+                info.ImageDownloadCompleted += trailer => posterReady.Set();
+                info.ForcePosterDownload();
+                Assert.True(posterReady.Wait(10000));
+                Assert.NotNull(info.Poster);
+
                 // A state saved while its download runs reads back as not downloading.
                 var running = new HDTrailerStateInfo(new HDTrailerItem("Alien", "", alienLinks), DownloadQuality.Q1080p);
                 var saved = new ManualResetEventSlim();
@@ -90,6 +110,12 @@ namespace MireNex.Tests
                 Assert.True(Download(info, 2));
                 Assert.Equal(DownloadQuality.Q480p, info.Quality);
                 Assert.True(MoviePreviewForm.CheckMovie("trailers\\trlmov2_Q480p.ssm"));
+
+                // Its 720p link is missing on the site: the 480p slot that answers is downloaded.
+                avatar = new HDTrailerItem("Avatar", "", new[] { "http://www.hd-trailers.net/trailers/avatar_480p.mov", "http://www.hd-trailers.net/trailers/heat_720p.mov", null });
+                info = new HDTrailerStateInfo(avatar, DownloadQuality.Q720p);
+                Assert.True(Download(info, 5));
+                Assert.Equal(DownloadQuality.Q480p, info.Quality);
             }
         }
 
