@@ -453,8 +453,6 @@ namespace MireNex
 
                     int offSetInt = (int)offset;
 
-                    isDownloading = true;
-
                     try
                     {
                         statusError = "";
