@@ -17,8 +17,9 @@ namespace MireNex
         private int fullyVisibleSecondsPassed;
 
         /// <summary>
-        /// Up-next banner (label5) lifecycle. Hidden is the only state in which t1_Tick may show
-        /// the banner again. AnimationEnded blocks it until a seek below 70% or a new LoadMovie.
+        /// Up-next banner (label5) lifecycle. Hidden is the only state in which positionTimer_Tick
+        /// may show the banner again. AnimationEnded blocks it until a seek below 70% or a new
+        /// LoadMovie.
         /// </summary>
         private enum UpNextState { Hidden, FadingIn, FullyVisible, FadingOut, AnimationEnded }
         private UpNextState upNextState;
@@ -32,36 +33,36 @@ namespace MireNex
         private int calculatedUpNextVisiblityDelay;
 
         /// <summary>
-        /// Starts true so that slider changes before the first t1 tick never seek. t1_Tick sets it
-        /// true only around its own write, so slider1_ValueChanged can tell a timer update from a
-        /// user seek.
+        /// Starts true so that slider changes before the first positionTimer tick never seek.
+        /// positionTimer_Tick sets it true only around its own write, so slider1_ValueChanged can
+        /// tell a timer update from a user seek.
         /// </summary>
         private bool tickSliderChange = true;
         /// <summary>
         /// Stays zero until MediaOpened supplies a duration.
         /// </summary>
-        private TimeSpan ts = new TimeSpan();
+        private TimeSpan mediaDuration = new TimeSpan();
 
         BitmapImage playBmp;
         BitmapImage pauseBmp;
-        System.Windows.Forms.Timer t1;
-        System.Windows.Forms.Timer t2;
-        System.Windows.Forms.Timer t3;
-        System.Windows.Forms.Timer t4;
+        System.Windows.Forms.Timer positionTimer;
+        System.Windows.Forms.Timer bufferingTimer;
+        System.Windows.Forms.Timer fadeInTimer;
+        System.Windows.Forms.Timer fadeOutTimer;
 
         public delegate void MoviePositionChangedEvent(string moviePosition);
-        MoviePositionChangedEvent moviePositionChangedHandler;
+        public event MoviePositionChangedEvent MoviePositionChanged;
         public delegate void MovieEndedEvent(string nextMovieTrailerFilename, string nextMovieTitle);
-        MovieEndedEvent movieEndedHandler;
+        public event MovieEndedEvent MovieEnded;
         bool isPlaying = false;
         bool sliderStartDrag = false;
         public delegate void FullscreenChangedEvent(bool fullscreen);
-        FullscreenChangedEvent fullscreenChangedHandler;
+        public event FullscreenChangedEvent FullscreenChanged;
         bool fullscreen = false;
         public delegate void OptimalSizeClickedEvent(System.Drawing.Size dim);
-        OptimalSizeClickedEvent optimalSizeClickedHandler;
+        public event OptimalSizeClickedEvent OptimalSizeClicked;
 
-        System.Windows.Forms.Timer t5;
+        System.Windows.Forms.Timer fadeOutDelayTimer;
 
         System.Windows.Forms.Timer fullyVisibleDelayTimer;
         /// <summary>
@@ -89,17 +90,17 @@ namespace MireNex
         }
         private void InitTimers()
         {
-            t1 = new System.Windows.Forms.Timer();
-            t1.Interval = 100;
-            t1.Tick += new EventHandler(t1_Tick);
+            positionTimer = new System.Windows.Forms.Timer();
+            positionTimer.Interval = 100;
+            positionTimer.Tick += new EventHandler(positionTimer_Tick);
 
-            t3 = new System.Windows.Forms.Timer();
-            t3.Interval = 50;
-            t3.Tick += new EventHandler(t3_Tick);
+            fadeInTimer = new System.Windows.Forms.Timer();
+            fadeInTimer.Interval = 50;
+            fadeInTimer.Tick += new EventHandler(fadeInTimer_Tick);
 
-            t4 = new System.Windows.Forms.Timer();
-            t4.Interval = 50;
-            t4.Tick += new EventHandler(t4_Tick);
+            fadeOutTimer = new System.Windows.Forms.Timer();
+            fadeOutTimer.Interval = 50;
+            fadeOutTimer.Tick += new EventHandler(fadeOutTimer_Tick);
 
             fullyVisibleDelayTimer = new System.Windows.Forms.Timer();
             fullyVisibleDelayTimer.Interval = 1000;
@@ -125,11 +126,11 @@ namespace MireNex
                 {
                     foreach(string[] sa in value)
                     {
-                        sa[1] = (sa[1]).Replace("\n", " ");
+                        sa[1] = sa[1].Replace("\n", " ");
                         // A file Uri prints with forward slashes, so the entry path is converted
                         // before matching. Every "ssm" becomes "mov". The item already loaded is
                         // marked as played.
-                        if(mediaElement1.Source.ToString().EndsWith((sa[0]).Replace("\\", "/").Replace("ssm", "mov")))
+                        if(mediaElement1.Source.ToString().EndsWith(sa[0].Replace("\\", "/").Replace("ssm", "mov")))
                         {
                             playListPlaybackStates.Add(new Pair<string[], bool>(sa, true));
                         }
@@ -143,7 +144,7 @@ namespace MireNex
                 {
                     foreach(string[] sa in value)
                         {
-                            sa[1] = (sa[1]).Replace("\n", " ");
+                            sa[1] = sa[1].Replace("\n", " ");
                             playListPlaybackStates.Add(new Pair<string[], bool>(sa, false));
                         }
                 }
@@ -154,7 +155,7 @@ namespace MireNex
         /// Fade-in at 50 ms per tick. Opacity gains 0.02 per tick, so it reaches 1 after about 50
         /// ticks (about 2.5 s). Height reaches 32 after 32 ticks.
         /// </summary>
-        private void t3_Tick(object sender, EventArgs e)
+        private void fadeInTimer_Tick(object sender, EventArgs e)
         {
             label5.Opacity += .02f;
             if (label5.Height < 32)
@@ -163,7 +164,7 @@ namespace MireNex
             }
             if (label5.Opacity >= 1)
             {
-                t3.Stop();
+                fadeInTimer.Stop();
 
                 upNextState = UpNextState.FullyVisible;
                 fullyVisibleSecondsPassed = 0;
@@ -180,7 +181,7 @@ namespace MireNex
         /// steps of 0.75, so it reaches 0 after about 43 ticks. The timer stops only when both are
         /// zero.
         /// </summary>
-        private void t4_Tick(object sender, EventArgs e)
+        private void fadeOutTimer_Tick(object sender, EventArgs e)
         {
             if (label5.Height > 0)
             {
@@ -206,7 +207,7 @@ namespace MireNex
             }
             if (label5.Height <= 0 && label5.Opacity <= 0)
             {
-                t4.Stop();
+                fadeOutTimer.Stop();
                 label5.Height = label5.Opacity = 0;
 
                 upNextState = UpNextState.AnimationEnded;
@@ -269,15 +270,15 @@ namespace MireNex
         private void mediaElement1_BufferingStarted(object sender, RoutedEventArgs e)
         {
             // One buffering timer serves every buffering start.
-            if (t2 == null)
+            if (bufferingTimer == null)
             {
-                t2 = new System.Windows.Forms.Timer();
-                t2.Interval = 1000;
-                t2.Tick += new EventHandler(t2_Tick);
+                bufferingTimer = new System.Windows.Forms.Timer();
+                bufferingTimer.Interval = 1000;
+                bufferingTimer.Tick += new EventHandler(bufferingTimer_Tick);
             }
-            t2.Start();
+            bufferingTimer.Start();
         }
-        private void t2_Tick(object sender, EventArgs e)
+        private void bufferingTimer_Tick(object sender, EventArgs e)
         {
             progressBar1.Value = mediaElement1.DownloadProgress;
             if (mediaElement1.IsBuffering)
@@ -300,7 +301,7 @@ namespace MireNex
         {
             image1.Source = pauseBmp;
             mediaElement1.Play();
-            t1.Start();
+            positionTimer.Start();
             isPlaying = true;
 
             label4.Visibility = System.Windows.Visibility.Hidden;
@@ -309,23 +310,23 @@ namespace MireNex
         {
             image1.Source = playBmp;
             mediaElement1.Pause();
-            t1.Stop();
+            positionTimer.Stop();
             isPlaying = false;
             
             label4.Visibility = System.Windows.Visibility.Visible;
             
         }
-        private void t1_Tick(object sender, EventArgs e)
+        private void positionTimer_Tick(object sender, EventArgs e)
         {
             if (!sliderStartDrag)
             {
                 tickSliderChange = true;
                 // Position as a share of the slider range. For 30 s of a 120 s film with Maximum
                 // 100, the value is 25.
-                slider1.Value = (int)((mediaElement1.Position.TotalMilliseconds / ts.TotalMilliseconds) * (float)slider1.Maximum);
+                slider1.Value = (int)((mediaElement1.Position.TotalMilliseconds / mediaDuration.TotalMilliseconds) * (float)slider1.Maximum);
                 tickSliderChange = false;
             }
-            string s = String.Format("{0:0.00}", mediaElement1.Position.TotalSeconds) + " / " + String.Format("{0:0.00}", ts.TotalSeconds);
+            string s = String.Format("{0:0.00}", mediaElement1.Position.TotalSeconds) + " / " + String.Format("{0:0.00}", mediaDuration.TotalSeconds);
 
             // Percent of the slider range. The up-next thresholds below are tested on this value.
             progressBar1.Value = (slider1.Value / slider1.Maximum) * 100;
@@ -346,8 +347,8 @@ namespace MireNex
                 if (label5.Height > 0 || label5.Opacity > 0)
                 {
                     upNextState = UpNextState.FadingOut;
-                    t3.Stop();
-                    t4.Start();
+                    fadeInTimer.Stop();
+                    fadeOutTimer.Start();
                 }
             }
         }
@@ -365,86 +366,31 @@ namespace MireNex
                 upNextState = UpNextState.AnimationEnded;
                 return;
             }
-            string finalString = "Up Next... " + nextMovieTitle;
-            label5.Content = finalString;
+            label5.Content = "Up Next... " + nextMovieTitle;
             upNextState = UpNextState.FadingIn;
-            t3.Start();
-        }
-        /// <summary>
-        /// Add and remove retry CompareExchange until no concurrent change lands in between, so no
-        /// subscription is lost. The other events below use the same pattern.
-        /// </summary>
-        public event MoviePositionChangedEvent MoviePositionChanged
-        {
-            add
-            {
-                MoviePositionChangedEvent previous;
-                MoviePositionChangedEvent current = this.moviePositionChangedHandler;
-                do
-                {
-                    previous = current;
-                    current = System.Threading.Interlocked.CompareExchange<MoviePositionChangedEvent>(
-                            ref this.moviePositionChangedHandler, previous + value, previous);
-                } while (previous != current);
-            }
-            remove
-            {
-                MoviePositionChangedEvent previous;
-                MoviePositionChangedEvent current = this.moviePositionChangedHandler;
-                do
-                {
-                    previous = current;
-                    current = System.Threading.Interlocked.CompareExchange<MoviePositionChangedEvent>(
-                            ref this.moviePositionChangedHandler, previous - value, previous);
-                } while (previous != current);
-            }
+            fadeInTimer.Start();
         }
         private void fireMoviePositionChange(string mp)
         {
-            if (moviePositionChangedHandler != null)
+            if (MoviePositionChanged != null)
             {
-                moviePositionChangedHandler(mp);
-            }
-        }
-        public event MovieEndedEvent MovieEnded
-        {
-            add
-            {
-                MovieEndedEvent previous;
-                MovieEndedEvent current = this.movieEndedHandler;
-                do
-                {
-                    previous = current;
-                    current = System.Threading.Interlocked.CompareExchange<MovieEndedEvent>(
-                            ref this.movieEndedHandler, previous + value, previous);
-                } while (previous != current);
-            }
-            remove
-            {
-                MovieEndedEvent previous;
-                MovieEndedEvent current = this.movieEndedHandler;
-                do
-                {
-                    previous = current;
-                    current = System.Threading.Interlocked.CompareExchange<MovieEndedEvent>(
-                            ref this.movieEndedHandler, previous - value, previous);
-                } while (previous != current);
+                MoviePositionChanged(mp);
             }
         }
         private void fireMovieEndedEvent()
         {
-            if (movieEndedHandler != null)
+            if (MovieEnded != null)
             {
                 // Subscribers get the first unplayed entry in list order, or two nulls when none
                 // is left or there is no playlist.
                 Pair<string, string> p = GetNextUnloadedSourceMovieDetails();
                 if (p != null)
                 {
-                    movieEndedHandler(p.Item1, p.Item2);
+                    MovieEnded(p.Item1, p.Item2);
                 }
                 else
                 {
-                    movieEndedHandler(null, null);
+                    MovieEnded(null, null);
                 }
             }
         }
@@ -501,36 +447,11 @@ namespace MireNex
             // arguments.
             slider1_ValueChanged(null, null);
         }
-        public event FullscreenChangedEvent FullscreenChanged
-        {
-            add
-            {
-                FullscreenChangedEvent previous;
-                FullscreenChangedEvent current = this.fullscreenChangedHandler;
-                do
-                {
-                    previous = current;
-                    current = System.Threading.Interlocked.CompareExchange<FullscreenChangedEvent>(
-                            ref this.fullscreenChangedHandler, previous + value, previous);
-                } while (previous != current);
-            }
-            remove
-            {
-                FullscreenChangedEvent previous;
-                FullscreenChangedEvent current = this.fullscreenChangedHandler;
-                do
-                {
-                    previous = current;
-                    current = System.Threading.Interlocked.CompareExchange<FullscreenChangedEvent>(
-                            ref this.fullscreenChangedHandler, previous - value, previous);
-                } while (previous != current);
-            }
-        }
         private void fireFullscreenChange(bool fullscreen)
         {
-            if (fullscreenChangedHandler != null)
+            if (FullscreenChanged != null)
             {
-                fullscreenChangedHandler(fullscreen);
+                FullscreenChanged(fullscreen);
             }
         }
         private void image2_MouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -538,36 +459,11 @@ namespace MireNex
             // Toggles the flag first, then reports the new state.
             fireFullscreenChange(fullscreen = !fullscreen);
         }
-        public event OptimalSizeClickedEvent OptimalSizeClicked
-        {
-            add
-            {
-                OptimalSizeClickedEvent previous;
-                OptimalSizeClickedEvent current = this.optimalSizeClickedHandler;
-                do
-                {
-                    previous = current;
-                    current = System.Threading.Interlocked.CompareExchange<OptimalSizeClickedEvent>(
-                            ref this.optimalSizeClickedHandler, previous + value, previous);
-                } while (previous != current);
-            }
-            remove
-            {
-                OptimalSizeClickedEvent previous;
-                OptimalSizeClickedEvent current = this.optimalSizeClickedHandler;
-                do
-                {
-                    previous = current;
-                    current = System.Threading.Interlocked.CompareExchange<OptimalSizeClickedEvent>(
-                            ref this.optimalSizeClickedHandler, previous - value, previous);
-                } while (previous != current);
-            }
-        }
         private void fireOptimalSizeClicked(System.Drawing.Size dim)
         {
-            if (optimalSizeClickedHandler != null)
+            if (OptimalSizeClicked != null)
             {
-                optimalSizeClickedHandler(dim);
+                OptimalSizeClicked(dim);
             }
         }
         /// <summary>
@@ -582,13 +478,13 @@ namespace MireNex
         /// Single-use timer created per load failure. It starts the banner fade-out and is then
         /// disposed.
         /// </summary>
-        private void t5_Tick(object sender, EventArgs e)
+        private void fadeOutDelayTimer_Tick(object sender, EventArgs e)
         {
-            t3.Stop();
-            t5.Stop();
+            fadeInTimer.Stop();
+            fadeOutDelayTimer.Stop();
             upNextState = UpNextState.FadingOut;
-            t4.Start();
-            t5.Dispose();
+            fadeOutTimer.Start();
+            fadeOutDelayTimer.Dispose();
         }
         private void mediaElement1_MediaFailed(object sender, System.Windows.ExceptionRoutedEventArgs e)
         {
@@ -604,10 +500,10 @@ namespace MireNex
                 
                 // Fade-in takes about 2.5 s, so the failure banner stays fully visible for roughly
                 // 3 s before fading out.
-                t5 = new System.Windows.Forms.Timer();
-                t5.Interval = 5600;
-                t5.Tick += new EventHandler(t5_Tick);
-                t5.Start();
+                fadeOutDelayTimer = new System.Windows.Forms.Timer();
+                fadeOutDelayTimer.Interval = 5600;
+                fadeOutDelayTimer.Tick += new EventHandler(fadeOutDelayTimer_Tick);
+                fadeOutDelayTimer.Start();
             }
         }
         private void mediaElement1_MouseRightButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -673,7 +569,7 @@ namespace MireNex
         {
             // Runs one last tick so the time label and slider show the end position.
             mediaElement1.Stop();
-            t1_Tick(null, null);
+            positionTimer_Tick(null, null);
             // The pause icon is showing here, so this goes through Stop() to reset the icon, timer
             // and flag. Stop() shows "Click to play", which is hidden again next.
             image1_MouseUp(null, null);
@@ -694,8 +590,8 @@ namespace MireNex
 
             if (dur2.HasTimeSpan)
             {
-                // Without a known duration, ts keeps its previous value.
-                ts = mediaElement1.NaturalDuration.TimeSpan;
+                // Without a known duration, mediaDuration keeps its previous value.
+                mediaDuration = mediaElement1.NaturalDuration.TimeSpan;
             }
         }
         /// <summary>
@@ -754,13 +650,13 @@ namespace MireNex
 
         private void label5_MouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            // A click dismisses the banner at once. AnimationEnded keeps t1_Tick from showing it
-            // again.
+            // A click dismisses the banner at once. AnimationEnded keeps positionTimer_Tick from
+            // showing it again.
             if(upNextState != UpNextState.Hidden && upNextState != UpNextState.AnimationEnded)
             {
                 upNextState = UpNextState.AnimationEnded;
-                t3.Stop();
-                t4.Stop();
+                fadeInTimer.Stop();
+                fadeOutTimer.Stop();
 
                 label5.Height = label5.Opacity = 0;
             }
