@@ -43,7 +43,7 @@ namespace MireNex.Forms
 		private ToolStripMenuItem pToolStripMenuItem2;
 
 		private DownloadQuality trailerDefaultDownloadQuality;
-		private DispatcherTimer t1;
+		private DispatcherTimer kickStarterTimer;
 		private Font verdana10;
 		private Font verdana11Bold;
 		private TrailerFileIndexCollection fileIndexCollection;
@@ -608,7 +608,7 @@ namespace MireNex.Forms
 
 				// Runs one tick at once, so the counters fill in and a first download can start
 				// without waiting the 3 s interval.
-				t1_Tick(null, null);
+				kickStarterTimer_Tick(null, null);
 				Activate();
 			}
 
@@ -681,11 +681,11 @@ namespace MireNex.Forms
 
 		public void ActivateTrailerDownloadKickStarterTimer()
 		{
-			t1 = new DispatcherTimer();
+			kickStarterTimer = new DispatcherTimer();
 			// Every 3 s the counters are refreshed and at most one further download is started.
-			t1.Interval = new TimeSpan(0, 0, 3);
-			t1.Tick += t1_Tick;
-			t1.Start();
+			kickStarterTimer.Interval = new TimeSpan(0, 0, 3);
+			kickStarterTimer.Tick += kickStarterTimer_Tick;
+			kickStarterTimer.Start();
 		}
 
 		private void TrailerAutoDownloaderForm_Load(object sender, EventArgs e)
@@ -709,7 +709,7 @@ namespace MireNex.Forms
 			CheckForIllegalCrossThreadCalls = false;
 		}
 
-		private void t1_Tick(object sender, EventArgs e)
+		private void kickStarterTimer_Tick(object sender, EventArgs e)
 		{
 			if (completedDownloadsList == null)
 				return;
@@ -743,26 +743,21 @@ namespace MireNex.Forms
 			// field names. So 2 is the cover image, 3 progress, 4 status and 5 quality.
 			if (e.ColumnIndex == 3)
 			{
-				Rectangle bounds = e.Bounds;
-				var top = bounds.Top + 8;
-				Rectangle bounds2 = e.Bounds;
-				var left = bounds2.Left + 6;
-				Rectangle bounds3 = e.Bounds;
-				var width = bounds3.Width - 16;
-				Rectangle bounds4 = e.Bounds;
-				var height = bounds4.Height;
+				var top = e.Bounds.Top + 8;
+				var left = e.Bounds.Left + 6;
+				var width = e.Bounds.Width - 16;
 				e.Graphics.DrawRectangle(Pens.Black, left, top, width, 20);
 
 				// draw progress bar
-				var resource = e.Item.Tag as HDTrailerStateInfo;
-				var progress = resource.DownloadProgress;
+				var trailer = e.Item.Tag as HDTrailerStateInfo;
+				var progress = trailer.DownloadProgress;
 				// The fill is proportional to the percentage. Example: 40 % of a 200 px box gives
 				// 80 px.
 				var progressWidth = (int) (progress/100.0f*width);
 				e.Graphics.FillRectangle(Brushes.PaleGoldenrod, left + 1, top + 1, progressWidth - 1, 19);
 
 				// draw error
-				if (!resource.ErrorFree && !resource.IsDownloading)
+				if (!trailer.ErrorFree && !trailer.IsDownloading)
 					e.Graphics.DrawString("Error Occured", verdana10, Brushes.Red, left, top + 24);
 				else
 					// draw percentage
@@ -870,7 +865,7 @@ namespace MireNex.Forms
 			// The completed downloads play in turn after this one. The player rewrites the titles of
 			// the entries it is given, so it gets copies: the list's titles are matched on removal.
 			preview.PlayList = completedDownloadsList.ConvertAll(entry => (string[])entry.Clone());
-			(preview).Show();
+			preview.Show();
 		}
 
 		#endregion
@@ -893,8 +888,8 @@ namespace MireNex.Forms
 			isClosing = true;
 
 			// stop kickstarter timer
-			if (t1 != null)
-				t1.Stop();
+			if (kickStarterTimer != null)
+				kickStarterTimer.Stop();
 
 			// Ask only when some listed trailers are unfinished and initialisation succeeded.
 			if (completedDownloadsList != null && CompletedDownloadsCount < listView1.Items.Count && !failedInit)
@@ -907,8 +902,8 @@ namespace MireNex.Forms
 					isClosing = false;
 
 					// Restart kickstarter timer, or start it as Shown would
-					if (t1 != null)
-						t1.Start();
+					if (kickStarterTimer != null)
+						kickStarterTimer.Start();
 					else if (loaded)
 						ActivateTrailerDownloadKickStarterTimer();
 
@@ -1233,14 +1228,14 @@ namespace MireNex.Forms
 		private void TrailerAutoDownloaderForm_Shown(object sender, EventArgs e)
 		{
 			// Start kick starter timer if loaded
-			if (t1 != null)
+			if (kickStarterTimer != null)
 			{
 				// Refresh right away on showing. The timer is restarted if it was stopped, and
 				// created if loading finished before the form was shown.
-				t1_Tick(null, null);
+				kickStarterTimer_Tick(null, null);
 
-				if (!t1.IsEnabled)
-					t1.Start();
+				if (!kickStarterTimer.IsEnabled)
+					kickStarterTimer.Start();
 			}
 			else if (loaded)
 				ActivateTrailerDownloadKickStarterTimer();
