@@ -476,13 +476,13 @@ namespace MireNex
 
                             offSetInt += count;
 
-                            int p = this.progress;
+                            int previousProgress = this.progress;
 
                             // Rounded up: 1,048,576 of 3,000,000 bytes gives 34.95, shown as 35.
                             // The event fires only when the whole percentage changes.
                             progress = (int)Math.Ceiling(((double)offSetInt / contentLength) * 100);
 
-                            if (p != this.progress)
+                            if (previousProgress != this.progress)
                                 fireDownloadProgressChanged(this);
 
 

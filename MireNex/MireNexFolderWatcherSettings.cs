@@ -122,9 +122,7 @@ namespace MireNex
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(MireNexFolderWatcherSettings));
 
-                    MireNexFolderWatcherSettings store = (MireNexFolderWatcherSettings)serializer.Deserialize(CreateSafeReader(stream));
-
-                    return store;
+                    return (MireNexFolderWatcherSettings)serializer.Deserialize(CreateSafeReader(stream));
                 }
             }
             catch
@@ -142,9 +140,7 @@ namespace MireNex
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(MireNexFolderWatcherSettings));
 
-                MireNexFolderWatcherSettings store = (MireNexFolderWatcherSettings)serializer.Deserialize(CreateSafeReader(stream));
-
-                return store;
+                return (MireNexFolderWatcherSettings)serializer.Deserialize(CreateSafeReader(stream));
             }
         }
 

@@ -143,9 +143,7 @@ namespace MireNex
                 // A saved search may come from anywhere, so its types pass the settings file's check.
                 b.Binder = new Business.AppConfig.SettingsTypeBinder();
 
-                MovieSearchSerializeableObject obj = (MovieSearchSerializeableObject)b.Deserialize(s);
-
-                return obj;
+                return (MovieSearchSerializeableObject)b.Deserialize(s);
             }
         }
         #endregion

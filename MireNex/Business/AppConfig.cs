@@ -250,9 +250,7 @@ namespace MireNex.Business
                 // The binder must be set before Deserialize so that every type name in the file passes
                 // through it.
                 binaryFormatter.Binder = new SettingsTypeBinder();
-                AppConfig e = (AppConfig)binaryFormatter.Deserialize(stream);
-
-                return e;
+                return (AppConfig)binaryFormatter.Deserialize(stream);
             }
         }
 

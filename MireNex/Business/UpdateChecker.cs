@@ -17,15 +17,15 @@ namespace MireNex.Business
             // +2 skips " v"; for "MireNex v1.5/" the version text is "1.5".
             i = htmlText.IndexOf(" v", i) + 2;
             int j = htmlText.IndexOf('/', i);
-            string str = htmlText.Substring(i, j - i);
+            string versionText = htmlText.Substring(i, j - i);
 
             float newVersion;
-            if (!float.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out newVersion))
+            if (!float.TryParse(versionText, NumberStyles.Float, CultureInfo.InvariantCulture, out newVersion))
             {
                 // If the text up to '/' is not a number, retry with the text up to the next space.
                 j = htmlText.IndexOf(' ', i);
-                str = htmlText.Substring(i, j - i);
-                if (!float.TryParse(str, NumberStyles.Float, CultureInfo.InvariantCulture, out newVersion))
+                versionText = htmlText.Substring(i, j - i);
+                if (!float.TryParse(versionText, NumberStyles.Float, CultureInfo.InvariantCulture, out newVersion))
                 {
                     return null;
                 }

@@ -60,7 +60,7 @@ namespace MireNex.HDTrailers
 
                     if ((op = content.IndexOf(DOWNLOAD_START, op, StringComparison.CurrentCultureIgnoreCase)) > -1)
                     {
-                        op += 30;
+                        op += DOWNLOAD_START.Length;
 
                         for (int i = 0; i < 3 && (op = content.IndexOf("href=", op)) > -1; i++)
                         {

@@ -116,7 +116,7 @@ namespace MireNex.Forms.HDTrailers
                 pivot += length;
 
                 List<Pair<String, String>> sources = new List<Pair<string, string>>();
-                bool skip = false;
+                bool isResolution = false;
                 while ((pivot = htmlText.IndexOf(file_tags[2], pivot)) <=td_end && pivot > -1)
                 {
                     pivot += file_tags[2].Length;
@@ -128,17 +128,17 @@ namespace MireNex.Forms.HDTrailers
                     length = htmlText.IndexOf('<', pivot) - pivot;
 
                     String description = htmlText.Substring(pivot, length).ToLower();
-                    skip = false;
+                    isResolution = false;
                     for (int i = 0; i < descriptions.Length; i++)
                         if (description.Equals(descriptions[i]))
                         {
-                            skip = true;
+                            isResolution = true;
                             break;
                         }
 
                     pivot += length;
 
-                    if (!skip)
+                    if (!isResolution)
                         break;
 
                     sources.Add(new Pair<String, String>(href, description));
@@ -146,7 +146,7 @@ namespace MireNex.Forms.HDTrailers
 
                 pivot = td_end + file_tags[3].Length;
 
-                if (skip)
+                if (isResolution)
                     trailers.Add(new TrailerMovieSource(movie_header, sources));
             }
 
