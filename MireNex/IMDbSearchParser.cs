@@ -205,11 +205,11 @@ namespace MireNex
                 // after the heading, so entries from later sections are not collected.
                 int tableEnd = fullTextToLower.IndexOf("</table>", titleFinder);
                 int tableSize = tableEnd - titleFinder;
-                int result = 1;
+                int entryNumber = 1;
                 List<KeyValuePair<string, bool>> candidateTitles = new List<KeyValuePair<string, bool>>();
 
                 //Collect the candidate titles
-                while (((titleFinder = fullTextToLower.IndexOf("br>" + result++ + ".", titleFinder, tableSize)) > -1))
+                while (((titleFinder = fullTextToLower.IndexOf("br>" + entryNumber++ + ".", titleFinder, tableSize)) > -1))
                 {
                     titleFinder = fullTextToLower.IndexOf(";\">", titleFinder) + 3;
                     int titleFinder2 = fullTextToLower.IndexOf('>', titleFinder) + 1;
@@ -337,8 +337,7 @@ namespace MireNex
                 // page's own address, as it stands.
                 p1 = fullTextToLower.IndexOf("href=\"", fullTextToLower.IndexOf("=\"canonical\"") + 12) + 6;
                 int p3 = fullTextToLower.IndexOf('"', p1);
-                string comsReplacement = fullText.Substring(p1, p3 - p1);
-                return comsReplacement;
+                return fullText.Substring(p1, p3 - p1);
             }
         }
 
@@ -399,7 +398,7 @@ namespace MireNex
             p1 = fullTextToLower.IndexOf('(', p1);
             // The year is the four characters after the first '(' that follows the title, for
             // example "1979".
-            year = fullTextToLower.Substring(p1 + 1, (p1 + 4) - p1);
+            year = fullTextToLower.Substring(p1 + 1, 4);
 
             return "http://www.imdb.com/" + link;
         }
@@ -478,9 +477,9 @@ namespace MireNex
         private static List<Pair<string, string>> GetSubList(string htmlText, string htmlTextLower, ref int p1)
         {
             List<Pair<string, string>> possibleMoviesTitles = new List<Pair<string, string>>();
-            int result = 1;
+            int entryNumber = 1;
             int tableEnd = htmlTextLower.IndexOf("</table>", p1);
-            while (((p1 = htmlTextLower.IndexOf(">" + result++ + ".<", p1)) > -1) &&
+            while (((p1 = htmlTextLower.IndexOf(">" + entryNumber++ + ".<", p1)) > -1) &&
                  (p1 < tableEnd))
             {
                 p1 = p1 + 5;
@@ -495,7 +494,7 @@ namespace MireNex
                 p1 = htmlTextLower.IndexOf('(', p1);
 
                 // Always takes the 4 characters that follow the first '(' after the title.
-                string year = htmlTextLower.Substring(p1 + 1, p1 + 4 - p1);
+                string year = htmlTextLower.Substring(p1 + 1, 4);
 
                 possibleMoviesTitles.Add(new Pair<string, string>(movieTitle + " " + year,
                                                                                         "http://www.imdb.com" + movieURL));
@@ -512,9 +511,9 @@ namespace MireNex
         private static List<Pair<string, string>> GetSubList(string htmlText, string htmlTextLower, ref int p1, ref List<int> yearList)
         {
             List<Pair<string, string>> possibleMoviesTitles = new List<Pair<string, string>>();
-            int result = 1;
+            int entryNumber = 1;
             int tableEnd = htmlTextLower.IndexOf("</table>", p1);
-            p1 = htmlTextLower.IndexOf(">" + result++ + ".<", p1);
+            p1 = htmlTextLower.IndexOf(">" + entryNumber++ + ".<", p1);
             bool end = false;
             if(p1 > -1)
             do
@@ -537,22 +536,20 @@ namespace MireNex
 
                 // The next entry marker bounds the search for "original title" below; the last
                 // entry is bounded by the end of the table.
-                int posThatResultFrom2 = htmlTextLower.IndexOf(">" + result++ + ".<", p1);
-                if (posThatResultFrom2 < 0 || posThatResultFrom2 > tableEnd)
+                int nextEntryPosition = htmlTextLower.IndexOf(">" + entryNumber++ + ".<", p1);
+                if (nextEntryPosition < 0 || nextEntryPosition > tableEnd)
                 {
-                    posThatResultFrom2 = tableEnd;
+                    nextEntryPosition = tableEnd;
                     end = true;
                 }
 
                 else 
                 {
-                    p1 = posThatResultFrom2;
+                    p1 = nextEntryPosition;
                 }
 
-                int positionOfOriginalTitle;
-
                 // Entries marked "original title" have the "aka " text removed from their title.
-                if ((positionOfOriginalTitle = htmlTextLower.IndexOf("original title", entryRest, posThatResultFrom2 - entryRest)) > -1)
+                if (htmlTextLower.IndexOf("original title", entryRest, nextEntryPosition - entryRest) > -1)
                 {
                     movieTitle = movieTitle.Replace("aka ", "");
                 }

@@ -23,20 +23,19 @@ namespace MireNex
         {
             // The tag is searched in the lower-cased copy but the text is cut from the original,
             // so both strings must stay the same length and aligned for the offsets to match.
-            int indexof = htmlTextToLower.IndexOf("<" + prop + ">", start);
-            int pos = indexof;
+            int pos = htmlTextToLower.IndexOf("<" + prop + ">", start);
             // A match beyond end belongs to a later item, so the property counts as missing and
             // null is returned.
-            if (indexof > -1 && pos < end)
+            if (pos > -1 && pos < end)
             {
-                int lastpos;
+                int valueEnd;
                 // Skips the opening tag: for "title", 2 + 5 = 7 characters, the length of
                 // "<title>".
-                int start2 = pos + prop.Length + 2;
+                int valueStart = pos + prop.Length + 2;
                 // Takes the first closing tag of any kind after the value, so the value must not
                 // contain a nested tag.
-                lastpos = htmlTextToLower.IndexOf("</", start2);
-                return htmlText.Substring(start2, lastpos - start2);
+                valueEnd = htmlTextToLower.IndexOf("</", valueStart);
+                return htmlText.Substring(valueStart, valueEnd - valueStart);
             }
             return null;
         }
@@ -44,17 +43,16 @@ namespace MireNex
         private string ExtractProperty(string prop, int start, int end, out int pointer)
         {
             pointer = -1;
-            int indexof = htmlTextToLower.IndexOf("<" + prop + ">", start);
-            int pos = indexof;
-            if (indexof > -1 && pos < end)
+            int pos = htmlTextToLower.IndexOf("<" + prop + ">", start);
+            if (pos > -1 && pos < end)
             {
-                int lastpos;
-                int start2 = pos + prop.Length + 2;
-                lastpos = htmlTextToLower.IndexOf("</", start2);
+                int valueEnd;
+                int valueStart = pos + prop.Length + 2;
+                valueEnd = htmlTextToLower.IndexOf("</", valueStart);
                 // Returns through pointer the position of the '>' that ends the closing tag, so
                 // the caller can continue scanning after the value.
-                pointer = htmlTextToLower.IndexOf(">", lastpos);
-                return htmlText.Substring(start2, lastpos - start2);
+                pointer = htmlTextToLower.IndexOf(">", valueEnd);
+                return htmlText.Substring(valueStart, valueEnd - valueStart);
             }
             return null;
         }
@@ -80,15 +78,15 @@ namespace MireNex
                 // The time is read from the description between the first ':' plus ": " and the
                 // next ';'. A description without ';' makes the substring throw.
                 int pos = desc.IndexOf(':') + 2;
-                int itemLen = desc.IndexOf(';', pos);
-                time = desc.Substring(pos, itemLen - pos);
+                int timeEnd = desc.IndexOf(';', pos);
+                time = desc.Substring(pos, timeEnd - pos);
 
                 // need new pointer to resume where description text block ended
                 pointer = htmlTextToLower.IndexOf("url=\"", pointer);
 
-                int lastpos = pointer + 5;
-                int start2 = htmlTextToLower.IndexOf("\"", lastpos);
-                url = htmlText.Substring(lastpos, start2 - lastpos);
+                int urlStart = pointer + 5;
+                int urlEnd = htmlTextToLower.IndexOf("\"", urlStart);
+                url = htmlText.Substring(urlStart, urlEnd - urlStart);
 
                 date = ExtractProperty("pubdate", itemEntry, itemExit);
 
@@ -169,15 +167,15 @@ namespace MireNex
                 if (found)
                 {
                     int pos = desc.IndexOf(':') + 2;
-                    int itemLen = desc.IndexOf(';', pos);
-                    time = desc.Substring(pos, itemLen - pos);
+                    int timeEnd = desc.IndexOf(';', pos);
+                    time = desc.Substring(pos, timeEnd - pos);
 
                     // need new pointer to resume where description text block ended
                     pointer = htmlTextToLower.IndexOf("url=\"", pointer);
 
-                    int lastpos = pointer + 5;
-                    int start2 = htmlTextToLower.IndexOf("\"", lastpos);
-                    url = htmlText.Substring(lastpos, start2 - lastpos);
+                    int urlStart = pointer + 5;
+                    int urlEnd = htmlTextToLower.IndexOf("\"", urlStart);
+                    url = htmlText.Substring(urlStart, urlEnd - urlStart);
 
                     date = ExtractProperty("pubdate", itemEntry, itemExit);
 

@@ -129,7 +129,6 @@ namespace MireNex
 
         private string ExtractRSSLinkFromMeta(string entity)
         {
-            string rss;
             int pointer = htmlText.IndexOf(entity);
 
             if (pointer < 0)
@@ -142,9 +141,7 @@ namespace MireNex
 
             int end = htmlText.IndexOf("\"", pointer);
 
-            rss = htmlText.Substring(pointer, end - pointer);
-
-            return rss;
+            return htmlText.Substring(pointer, end - pointer);
         }
 
         public static bool IsServerOnline()

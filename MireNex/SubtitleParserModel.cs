@@ -80,7 +80,7 @@ namespace MireNex {
             /// </summary>
             Failed,
             /// <summary>
-            /// Not set anywhere in the code shown.
+            /// Not set by any provider.
             /// </summary>
             FeedCodeError,
             /// <summary>
@@ -96,7 +96,7 @@ namespace MireNex {
             /// </summary>
             Successfull,
             /// <summary>
-            /// Not set anywhere in the code shown.
+            /// The search gave a list of movies, in PossibleTitles, instead of their subtitles.
             /// </summary>
             AmbiguousSearch
         }

@@ -104,7 +104,7 @@ namespace MireNex.Podnapisi {
             string movieTitle;
             string subtitleLinkAddress;
             string format;
-            string uploaded;
+            string downloadCount;
             string language;
             string languageFlagsPath;
             int downloaded;
@@ -211,14 +211,14 @@ namespace MireNex.Podnapisi {
                 // Skips the first empty-class cell; the next one holds the download count.
                 position = htmlTextToLower.IndexOf("class=\"\"", endPosition) + 7;
 
-                // uploaded                      
+                // downloads
                 position = htmlTextToLower.IndexOf("class=\"\"", position) + 7;
                 position = htmlTextToLower.IndexOf('>', position) + 1;
                 endPosition = htmlTextToLower.IndexOf('<', position);
-                uploaded = htmlTextToLower.Substring(position,
+                downloadCount = htmlTextToLower.Substring(position,
                     endPosition - position);
                 // A count that isn't a number becomes -1.
-                if (!int.TryParse(uploaded, out downloaded)) {
+                if (!int.TryParse(downloadCount, out downloaded)) {
                     downloaded = -1;
                 }
 
@@ -281,7 +281,7 @@ namespace MireNex.Podnapisi {
             string movieTitle;
             string subtitleLinkAddress;
             string format;
-            string uploaded;
+            string downloadCount;
             string language;
             string languageFlagsPath;
             int downloaded;
@@ -371,13 +371,13 @@ namespace MireNex.Podnapisi {
 
                 position = htmlTextToLower.IndexOf("class=\"\"", endPosition) + 7;
 
-                // uploaded                      
+                // downloads
                 position = htmlTextToLower.IndexOf("class=\"\"", position) + 7;
                 position = htmlTextToLower.IndexOf('>', position) + 1;
                 endPosition = htmlTextToLower.IndexOf('<', position);
-                uploaded = htmlTextToLower.Substring(position,
+                downloadCount = htmlTextToLower.Substring(position,
                     endPosition - position);
-                if (!int.TryParse(uploaded, out downloaded)) {
+                if (!int.TryParse(downloadCount, out downloaded)) {
                     downloaded = -1;
                 }
 

@@ -139,12 +139,12 @@ namespace MireNexManager.SubScene
                 p2 = htmlTextToLower.IndexOf('<', p1);
 
                 // The -1 drops the character just before the closing tag of the language span.
-                string unEditedFromTitle = RemoveCarriageReturnsAndTabs(htmlText.Substring(p1, p2 - p1 - 1));
-                string fromTitle = unEditedFromTitle.ToLower();
+                string entryLanguage = RemoveCarriageReturnsAndTabs(htmlText.Substring(p1, p2 - p1 - 1));
+                string entryLanguageLower = entryLanguage.ToLower();
 
                 // The language matches when either text contains the other; an empty language
                 // therefore matches every entry.
-                if (fromTitle.Contains(this.language) || this.language.Contains(fromTitle))
+                if (entryLanguageLower.Contains(this.language) || this.language.Contains(entryLanguageLower))
                 {
                     p1 = htmlTextToLower.IndexOf(keyString = "<span", p2) + keyString.Length;
                     p1 = htmlTextToLower.IndexOf('>', p1) + 1;
@@ -156,18 +156,18 @@ namespace MireNexManager.SubScene
                     if (this.providers != null && this.providers.Count > 0)
                     {
                         string directProviderLower = directProvider.ToLower();
-                        bool provider = false;
+                        bool foundProvider = false;
 
                         foreach (string providerString in this.providers)
                         {
                             if (directProviderLower.Contains(providerString))
                             {
-                                provider = true;
+                                foundProvider = true;
                                 break;
                             }
                         }
 
-                        if (!provider)
+                        if (!foundProvider)
                         {
                             continue;
                         }
@@ -181,7 +181,7 @@ namespace MireNexManager.SubScene
                     int rating = Int32.TryParse(htmlText.Substring(p1, p2 - p1), out ratingValue) ? ratingValue : -1;
 
                     items.Add(new MovieNodeEntry(title, fullUrl, directProvider, directProvider, directDownloadLink, "n/a",
-                                                 unEditedFromTitle, rating, "SubScene.com"));
+                                                 entryLanguage, rating, "SubScene.com"));
                 }
             }
 
