@@ -60,8 +60,8 @@ namespace MireNexWindowsServiceTester_Process
                 textWithKeywords = "";
                 // The longest segment is taken as the one most likely to hold title, year and
                 // release tags.
-                List<string> dummyDirectories = ServiceUtililty.SplitDirectories(path);
-                foreach (string itr in dummyDirectories)
+                List<string> directories = ServiceUtililty.SplitDirectories(path);
+                foreach (string itr in directories)
                 { //finding the longest directory that contains the most keywords
                     if (itr.Length > textWithKeywords.Length)
                     {
@@ -69,7 +69,7 @@ namespace MireNexWindowsServiceTester_Process
                     }
                 }
 
-                filenameLocal = dummyDirectories[dummyDirectories.Count - 1];
+                filenameLocal = directories[directories.Count - 1];
             }
 
             if (ServiceUtililty.HasExtension(textWithKeywords))
@@ -218,7 +218,7 @@ namespace MireNexWindowsServiceTester_Process
                 keywords.RemoveRange(seasonalCodeIndex, keywords.Count - seasonalCodeIndex);
             }
 
-            // The lookup may set the TV-series flag through the ref argument.
+            // The lookup may set the TV-series flag through the out argument.
             movieTitleWithYear = IMDbSearchParser.GetBestTitleWithYear(ServiceUtililty.GetPhraseFromWordList(keywords), out tvSeriesMovieTitleDetected);
 
             if (movieTitleWithYear == null || tvSeriesMovieTitleDetected)

@@ -303,15 +303,15 @@ namespace MireNexWindowsServiceTester_Process
                 int index = movieTitle.LastIndexOf('(');
                 // Assumes "(yyyy)" or "(yyyy/..." after the last '('. A '(' within five chars of
                 // the end holds no year, and the title comes back untouched.
-                char year_num5 = index + 5 < movieTitle.Length ? movieTitle[index + 5] : ' ';
-                if (year_num5.Equals(')'))
+                char charAfterYear = index + 5 < movieTitle.Length ? movieTitle[index + 5] : ' ';
+                if (charAfterYear.Equals(')'))
                 {
                     year = movieTitle.Substring(index + 1, 4);
                     // index - 1 also drops the space before the bracket, so "Title (1999)" gives
                     // "Title". A '(' at position 0 would make the length -1 and throw.
                     return movieTitle.Substring(0, index - 1);
                 }
-                else if (year_num5.Equals('/'))
+                else if (charAfterYear.Equals('/'))
                 {
                     // Takes up to the first ')' in the string, so "(1999/I)" yields "1999/I".
                     year = movieTitle.Substring(index + 1, movieTitle.IndexOf(')') - index - 1);
@@ -326,7 +326,7 @@ namespace MireNexWindowsServiceTester_Process
         }
 
         /// <summary>
-        /// Splits a text into a list of logical strings words, with firstBadCharIndex being the index of the streets encountered char that looks like a release group.
+        /// Splits a text into a list of logical strings words, with firstBadCharIndex being the index of the first encountered char that looks like a release group.
         /// </summary>
         /// <param name="text">The text.</param>
         /// <param name="firstBadCharIndex">First index of the bad char.</param>
@@ -414,8 +414,7 @@ namespace MireNexWindowsServiceTester_Process
         {
             // Same separator set as the two-argument overload, without tracking any release-group
             // position.
-            List<string> wordList = new List<string>(text.Split(new char[] { ' ', '.', '-', '[', ']' }, StringSplitOptions.RemoveEmptyEntries));
-            return wordList;
+            return new List<string>(text.Split(new char[] { ' ', '.', '-', '[', ']' }, StringSplitOptions.RemoveEmptyEntries));
         }
 
         /// <summary>
@@ -503,7 +502,7 @@ namespace MireNexWindowsServiceTester_Process
 
             // An empty wordListToMatch divides zero by zero and gives NaN. NaN never beats another
             // value in GetBestRelevantEntry.
-            float x = (float)wordMatched / (float)wordListToMatch.Count;
+            float x = (float)wordMatched / wordListToMatch.Count;
             x *= 100;
             // The integer difference is computed before dividing, so each extra or missing word
             // costs 0.01. Example: 3 of 4 matched with 10 reference words gives 75 - 0.06 = 74.94.
@@ -539,10 +538,9 @@ namespace MireNexWindowsServiceTester_Process
                 }
             }
 
-            int result = DetectYear(movieTitleKeywords);
-            int j = result;
+            int j = DetectYear(movieTitleKeywords);
 
-            if (result > -1)
+            if (j > -1)
             {
                 // A year that ends the title is followed by the new words.
                 if (j == movieTitleKeywords.Count - 1)
