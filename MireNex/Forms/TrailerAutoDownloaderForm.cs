@@ -45,7 +45,7 @@ namespace MireNex.Forms
 		private DownloadQuality trailerDefaultDownloadQuality;
 		private DispatcherTimer kickStarterTimer;
 		private Font verdana10;
-		private Font verdana11Bold;
+		private Font verdana10Bold;
 		private TrailerFileIndexCollection fileIndexCollection;
 		private List<string[]> completedDownloadsList;
 		private string status;
@@ -703,7 +703,7 @@ namespace MireNex.Forms
 
 			// set fonts
 			verdana10 = new Font("Verdana", 10, FontStyle.Regular);
-			verdana11Bold = new Font("Verdana", 10, FontStyle.Bold);
+			verdana10Bold = new Font("Verdana", 10, FontStyle.Bold);
 
 			// disable cross thread exceptions
 			CheckForIllegalCrossThreadCalls = false;
@@ -799,7 +799,7 @@ namespace MireNex.Forms
 			{
 				// selected
 				if ((e.ItemState & ListViewItemStates.Selected) != 0)
-					e.Graphics.DrawString(e.SubItem.Text, verdana11Bold, Brushes.Navy, new PointF(e.Bounds.Left + 10, e.Bounds.Top + e.Bounds.Height / 2f - 12));
+					e.Graphics.DrawString(e.SubItem.Text, verdana10Bold, Brushes.Navy, new PointF(e.Bounds.Left + 10, e.Bounds.Top + e.Bounds.Height / 2f - 12));
 				else
 					e.Graphics.DrawString(e.SubItem.Text, verdana10, Brushes.Navy, new PointF(e.Bounds.Left + 10, e.Bounds.Top + e.Bounds.Height / 2f - 12));
 			}
